@@ -76,7 +76,7 @@ public sealed class AlarmEngine
         }
 
         // If a device re-enters Fault while its alarm is still active, the existing alarm is
-        // returned unchanged, so LastFaultAt keeps the first fault time.
+        // returned unchanged, so OccurredAt keeps the first fault time.
         if (_activeAlarms.TryGetValue(deviceCode, out var currentAlarm))
         {
             return currentAlarm;
@@ -86,7 +86,7 @@ public sealed class AlarmEngine
             Id: Guid.NewGuid(),
             DeviceCode: deviceCode,
             Status: AlarmStatus.New,
-            LastFaultAt: occurredAt,
+            OccurredAt: occurredAt,
             HandledAt: null,
             HandledBy: null,
             RecoveredAt: null);

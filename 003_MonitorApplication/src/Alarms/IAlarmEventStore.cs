@@ -9,7 +9,7 @@ public interface IAlarmEventStore
     /// </summary>
     Task PersistStateChangeAsync(
         DeviceStateTransition transition,
-        AlarmRecord alarm,
+        AlarmRecord? alarm,
         CancellationToken cancellationToken = default);
 
     Task PersistAlarmHandlingAsync(

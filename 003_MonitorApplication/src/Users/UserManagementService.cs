@@ -1,5 +1,3 @@
-using Monitor.Domain.Users;
-
 namespace Monitor.Application.Users;
 
 /// <summary>Coordinates persistent local user lifecycle operations and login credential checks.</summary>

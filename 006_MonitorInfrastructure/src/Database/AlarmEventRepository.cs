@@ -174,9 +174,9 @@ public sealed class AlarmEventRepository : IAlarmEventStore
         if (!string.Equals(alarm.DeviceCode, transition.DeviceCode, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("The alarm device does not match the transition device.", nameof(alarm));
         if (enteringFault && alarm.Status != AlarmStatus.New) throw new ArgumentException("Entering Fault requires a New alarm.", nameof(alarm));
-        // Leaving Fault requires an alarm already marked Recovered or Closed in memory; the
+        // Leaving Fault requires an alarm already marked Recovered or AutoRecovered in memory; the
         // database row is then moved to that status by RecoverAlarmAsync.
-        if (leavingFault && alarm.Status is not (AlarmStatus.Recovered or AlarmStatus.Closed))
+        if (leavingFault && alarm.Status is not (AlarmStatus.Recovered or AlarmStatus.AutoRecovered))
             throw new ArgumentException("Leaving Fault requires a recovered alarm.", nameof(alarm));
     }
 
@@ -251,7 +251,7 @@ public sealed class AlarmEventRepository : IAlarmEventStore
               AND Status IN ('New', 'Processing') AND RecoveredAt IS NULL;
             """;
         command.Parameters.AddWithValue("$status", alarm.Status.ToString());
-        // RecoveredAt is assumed set for a Recovered or Closed alarm; if it is null this throws
+        // RecoveredAt is assumed set for a Recovered or AutoRecovered alarm; if it is null this throws
         // and the transaction is rolled back.
         command.Parameters.AddWithValue("$recoveredAt", FormatTimestamp(alarm.RecoveredAt!.Value));
         command.Parameters.AddWithValue("$recoveredState", transition.NewState.ToString());

@@ -81,13 +81,13 @@ public sealed class ConsolePreferencesRepository : IConsolePreferencesRepository
     }
 
     /// <summary>
-    /// Unknown, empty or null text, and numeric strings that name no member, all map to Fullscreen.
+    /// Unknown, empty or null text, and numeric strings that name no member, all map to Focus.
     /// </summary>
     private static ConsoleStartupMode Parse(string? value)
     {
         return Enum.TryParse(value, ignoreCase: true, out ConsoleStartupMode mode)
             && Enum.IsDefined(mode)
                 ? mode
-                : ConsoleStartupMode.Fullscreen;
+                : ConsoleStartupMode.Focus;
     }
 }

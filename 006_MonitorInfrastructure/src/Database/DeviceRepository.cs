@@ -188,7 +188,7 @@ public sealed class DeviceRepository(DatabaseInitializer database) : IDeviceRepo
             await transaction.CommitAsync(cancellationToken);
             // Returns the record as it was read before the delete, because the row no longer
             // exists.
-            return new DeviceDeleteResult(DeviceDeleteOutcome.Deleted, current);
+            return new DeviceDeleteResult(DeviceDeleteOutcome.PhysicallyDeleted, current);
         }
         // Marking also disables the device, so a marked device always has Enabled = 0.
         command.CommandText = """
@@ -201,7 +201,7 @@ public sealed class DeviceRepository(DatabaseInitializer database) : IDeviceRepo
         await command.ExecuteNonQueryAsync(cancellationToken);
         var deleted = await GetAsync(connection, transaction, id, cancellationToken);
         await transaction.CommitAsync(cancellationToken);
-        return new DeviceDeleteResult(DeviceDeleteOutcome.MarkedDeleted, deleted!);
+        return new DeviceDeleteResult(DeviceDeleteOutcome.SoftDeleted, deleted!);
     }
 
     private static async Task<DeviceRecord?> GetAsync(

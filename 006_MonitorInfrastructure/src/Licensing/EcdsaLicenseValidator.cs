@@ -133,13 +133,13 @@ public sealed class EcdsaLicenseValidator : ILicenseValidator
         // A licence issued up to five minutes ahead of the local clock is still accepted.
         if (payload.IssuedAt > context.CurrentTime + AllowedClockSkew)
         {
-            return LicenseValidationResult.Invalid(LicenseValidationError.LicenseNotYetValid, payload);
+            return LicenseValidationResult.Invalid(LicenseValidationError.NotYetValid, payload);
         }
 
         // Expiry is exclusive: at exactly ExpiresAt the licence is already expired.
         if (context.CurrentTime >= payload.ExpiresAt)
         {
-            return LicenseValidationResult.Invalid(LicenseValidationError.LicenseExpired, payload);
+            return LicenseValidationResult.Invalid(LicenseValidationError.Expired, payload);
         }
 
         // A device count equal to MaxDevices is still allowed.
@@ -152,7 +152,7 @@ public sealed class EcdsaLicenseValidator : ILicenseValidator
         return missingFeatures.Length == 0
             ? LicenseValidationResult.Valid(payload)
             : LicenseValidationResult.Invalid(
-                LicenseValidationError.FeatureNotLicensed,
+                LicenseValidationError.MissingFeatures,
                 payload,
                 missingFeatures);
     }

@@ -12,7 +12,7 @@ public sealed class TasIo233RClientTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1);
 
-    private static Core.Interfaces.ITasIoClient Create(int port) =>
+    private static Monitor.Core.Interfaces.ITasIoClient Create(int port) =>
         new TasIoClientFactory(Timeout, NullLogger<TasIo233RClient>.Instance)
             .Create(new DeviceConfig("D1", "127.0.0.1", port, 1, 0x04, true, 10));
 

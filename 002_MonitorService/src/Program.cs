@@ -1,18 +1,15 @@
 using Microsoft.Extensions.Configuration;
 using Monitor.Application.Alarms;
-using Monitor.Application.Backup;
 using Monitor.Application.Devices;
 using Monitor.Application.History;
 using Monitor.Application.Licensing;
 using Monitor.Application.Maintenance;
-using Monitor.Application.Repositories;
 using Monitor.Application.Runtime;
 using Monitor.Application.Settings;
 using Monitor.Application.Users;
 using Monitor.Core.Kvm;
 using Monitor.Core.Licensing;
 using Monitor.Infrastructure.Database;
-using Monitor.Infrastructure.Devices;
 using Monitor.Infrastructure.Imports;
 using Monitor.Infrastructure.Licensing;
 using Monitor.Infrastructure.Kvm;
@@ -97,13 +94,13 @@ builder.Services.AddSingleton<IDeviceCapacityProvider, RuntimeLicenseDeviceCapac
 builder.Services.AddSingleton<Monitor.Core.Interfaces.ITasIoClientFactory>(services => new TasIoClientFactory(
     TimeSpan.FromSeconds(1),
     services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Monitor.Infrastructure.Modbus.TasIo233RClient>>()));
-// With a 1-second connect interval and a 3-second stale window, about three missed intervals mark
-// a session stale.
+// Polled every second; an offline device is retried every 3 seconds. Three failed polls in a row
+// mark a device offline, two good ones online again.
 builder.Services.AddSingleton(new DeviceSessionManagerOptions(
-    ConnectInterval: TimeSpan.FromSeconds(1),
-    StaleAfter: TimeSpan.FromSeconds(3),
-    FailureLimit: 3,
-    CleanShutdownTimeoutMilliseconds: 2));
+    pollingInterval: TimeSpan.FromSeconds(1),
+    reconnectInterval: TimeSpan.FromSeconds(3),
+    offlineFailureCount: 3,
+    onlineSuccessCount: 2));
 builder.Services.AddSingleton<DeviceSessionManager>();
 builder.Services.AddSingleton<IDeviceSessionSnapshotSource>(services => services.GetRequiredService<DeviceSessionManager>());
 builder.Services.AddSingleton<IDeviceRuntimeCoordinator, DeviceRuntimeCoordinator>();
@@ -114,20 +111,20 @@ builder.Services.AddSingleton<LicenseLifecycleCoordinator>();
 builder.Services.AddSingleton<ILicenseLifecycleService>(services => services.GetRequiredService<LicenseLifecycleCoordinator>());
 // One HttpClient is shared for the process lifetime instead of being created per probe.
 builder.Services.AddSingleton(new HttpClient());
-// Only devices whose type name matches an entry here are probed over HTTP; each read buffer is 64
-// KiB.
+// A KVM page counts as ready only when it holds this marker; at most 64 KiB of each answer is
+// read.
 builder.Services.AddSingleton(new KvmHttpProbeOptions(
-    RequestTimeout: TimeSpan.FromSeconds(2),
-    DeviceTypeNames: new[] { "NanoKVM" },
-    ReadBufferSize: 64 * 1024));
+    requestTimeout: TimeSpan.FromSeconds(2),
+    readyMarkers: new[] { "NanoKVM" },
+    maxResponseBytes: 64 * 1024));
 builder.Services.AddSingleton<IKvmHealthProbe, KvmHttpProbe>();
-// At most 4 probes run at once. The warning threshold is 3 and the unhealthy threshold is 2, so
-// changing one means checking how the checker compares them.
+// At most 4 probes run at once, every 10 seconds. Three failed probes in a row mark a KVM offline,
+// two good ones online again.
 builder.Services.AddSingleton(new KvmHealthCheckerOptions(
-    ConcurrentProbes: 4,
-    WarningFailureThreshold: 3,
-    UnhealthyFailureThreshold: 2,
-    ProbeStaleAfter: TimeSpan.FromSeconds(10)));
+    maxConcurrentChecks: 4,
+    offlineFailureCount: 3,
+    onlineSuccessCount: 2,
+    checkInterval: TimeSpan.FromSeconds(10)));
 builder.Services.AddSingleton<KvmHealthChecker>();
 builder.Services.AddSingleton<MonitoringRuntime>();
 builder.Services.AddSingleton<IMonitoringRuntime>(services => services.GetRequiredService<MonitoringRuntime>());
@@ -145,11 +142,11 @@ builder.Services.AddSingleton<IRpcCommandDispatcher>(services => services.GetReq
 builder.Services.AddSingleton<RuntimeSnapshotProvider>();
 builder.Services.AddSingleton<IRpcSnapshotProvider>(services => services.GetRequiredService<RuntimeSnapshotProvider>());
 builder.Services.AddSingleton<INamedPipeServerFactory>(new WindowsNamedPipeServerFactory());
-// Both pipe servers share these limits: messages up to 1 MiB (1,048,576 bytes) and up to 4096
-// queued events.
+// Both pipe servers share these limits: frames up to 1 MiB (1,048,576 bytes); the command server
+// keeps up to 4096 replies for repeated request ids.
 builder.Services.AddSingleton(new RpcServerOptions(
-    MaximumMessageBytes: 1024 * 1024,
-    EventQueueCapacity: 4096));
+    maxFrameBytes: 1024 * 1024,
+    requestCacheCapacity: 4096));
 builder.Services.AddSingleton<RpcEventHub>();
 builder.Services.AddSingleton<IRpcEventPublisher>(services => services.GetRequiredService<RpcEventHub>());
 // Two IServiceCollection entries are registered under IRpcServer, so consumers resolving

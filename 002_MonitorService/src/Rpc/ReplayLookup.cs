@@ -1,5 +1,3 @@
-using Monitor.Service.Contracts;
-
 namespace Monitor.Service.Rpc;
 
 /// <summary>

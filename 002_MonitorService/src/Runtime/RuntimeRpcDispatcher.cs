@@ -151,10 +151,11 @@ public sealed class RuntimeRpcDispatcher : IRpcCommandDispatcher
         RpcPrincipal principal,
         CancellationToken cancellationToken)
     {
-        // Only enabled devices are listed; disabled ones are left out.
+        // Disabled devices are listed too, so the device screen can show and re-enable them; only
+        // deleted ones are left out.
         RequireRole(principal, RpcRole.Administrator);
         return await _devices
-            .ListAsync(includeDisabled: false, cancellationToken)
+            .ListAsync(includeDeleted: false, cancellationToken)
             .ConfigureAwait(false);
     }
 

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Runtime.Versioning;
 using Monitor.Application.Settings;
 using Monitor.Infrastructure.Database;
 using Monitor.Infrastructure.Licensing;
@@ -42,6 +44,7 @@ public sealed class DefaultInitializationOperations
     /// Builds the whole object graph from the default paths, with one DatabaseInitializer shared by
     /// the user repository, the preferences and both provisioners.
     /// </summary>
+    [SupportedOSPlatform("windows")]
     public static DefaultInitializationOperations CreateDefault()
     {
         var paths = InitializerPaths.CreateDefault();

@@ -1,3 +1,4 @@
+using System.IO;
 using Monitor.Application.Settings;
 using Monitor.Application.Users;
 using Monitor.Infrastructure.Database;
@@ -50,7 +51,7 @@ public sealed class FirstAdministratorProvisioner
     public async Task<UserRecord> ProvisionAsync(
         string username,
         string password,
-        ConsoleStartupMode startupMode = ConsoleStartupMode.Embedded,
+        ConsoleStartupMode startupMode = ConsoleStartupMode.Focus,
         CancellationToken cancellationToken = default)
     {
         // The database is initialized first, because both the preference write and the user

@@ -14,6 +14,6 @@ public sealed record InitializationRequest(
     public static InitializationRequest Empty { get; } = new(
         Username: null!,
         Password: null!,
-        StartupMode: ConsoleStartupMode.OneClickConsole,
+        StartupMode: ConsoleStartupMode.Focus,
         LicenseContent: null!);
 }

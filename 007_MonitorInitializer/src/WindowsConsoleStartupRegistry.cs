@@ -1,7 +1,9 @@
+using System.Runtime.Versioning;
 using Microsoft.Win32;
 
 namespace Monitor.Initializer;
 
+[SupportedOSPlatform("windows")]
 public sealed class WindowsConsoleStartupRegistry : IConsoleStartupRegistry
 {
     private const string RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";

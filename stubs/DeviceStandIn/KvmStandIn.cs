@@ -6,52 +6,19 @@ using System.Text;
 
 namespace DeviceStandIn;
 
-public sealed class KvmStandIn : IAsyncDisposable
+public sealed class KvmStandIn : TcpStandIn
 {
-    private readonly TcpListener _listener;
-    private readonly CancellationTokenSource _stop = new();
     private readonly byte[] _response;
-    private Task _accepting = Task.CompletedTask;
 
     public KvmStandIn(IPAddress address, int port = 80, string readyMarker = "NanoKVM")
+        : base(address, port)
     {
-        _listener = new TcpListener(address, port);
         var page = Encoding.UTF8.GetBytes($"<html><head><title>{readyMarker}</title></head><body>{readyMarker}</body></html>");
         _response = [.. Encoding.ASCII.GetBytes(
             $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {page.Length}\r\nConnection: close\r\n\r\n"), .. page];
     }
 
-    /// <summary>The bound port, which differs from the one given when that was 0.</summary>
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-    public void Start()
-    {
-        _listener.Start();
-        _accepting = AcceptAsync();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        _stop.Cancel();
-        _listener.Stop();
-        await _accepting;
-    }
-
-    private async Task AcceptAsync()
-    {
-        try
-        {
-            while (true)
-            {
-                _ = ServeAsync(await _listener.AcceptTcpClientAsync(_stop.Token));
-            }
-        }
-        catch (Exception exception) when (exception is OperationCanceledException or SocketException or ObjectDisposedException)
-        {
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
+    protected override async Task ServeAsync(TcpClient client)
     {
         using (client)
         {
@@ -65,7 +32,7 @@ public sealed class KvmStandIn : IAsyncDisposable
                 while (filled < request.Length
                     && !Encoding.ASCII.GetString(request, 0, filled).Contains("\r\n\r\n", StringComparison.Ordinal))
                 {
-                    var read = await stream.ReadAsync(request.AsMemory(filled), _stop.Token);
+                    var read = await stream.ReadAsync(request.AsMemory(filled), Stopping);
                     if (read == 0)
                     {
                         return;
@@ -74,7 +41,7 @@ public sealed class KvmStandIn : IAsyncDisposable
                     filled += read;
                 }
 
-                await stream.WriteAsync(_response, _stop.Token);
+                await stream.WriteAsync(_response, Stopping);
             }
             catch (Exception exception) when (exception is OperationCanceledException or IOException)
             {

@@ -6,21 +6,15 @@ using System.Net.Sockets;
 
 namespace DeviceStandIn;
 
-public sealed class TasIoStandIn : IAsyncDisposable
+public sealed class TasIoStandIn : TcpStandIn
 {
     private const int ReadInputRegisters = 0x04;
-    private readonly TcpListener _listener;
-    private readonly CancellationTokenSource _stop = new();
     private readonly ushort[] _values = new ushort[3];
-    private Task _accepting = Task.CompletedTask;
 
     public TasIoStandIn(IPAddress address, int port = 10123)
+        : base(address, port)
     {
-        _listener = new TcpListener(address, port);
     }
-
-    /// <summary>The bound port, which differs from the one given when that was 0.</summary>
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     /// <summary>When set, every FC04 request gets this Modbus exception reply, as from a faulty module.</summary>
     public byte? ExceptionCode { get; set; }
@@ -35,34 +29,7 @@ public sealed class TasIoStandIn : IAsyncDisposable
         }
     }
 
-    public void Start()
-    {
-        _listener.Start();
-        _accepting = AcceptAsync();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        _stop.Cancel();
-        _listener.Stop();
-        await _accepting;
-    }
-
-    private async Task AcceptAsync()
-    {
-        try
-        {
-            while (true)
-            {
-                _ = ServeAsync(await _listener.AcceptTcpClientAsync(_stop.Token));
-            }
-        }
-        catch (Exception exception) when (exception is OperationCanceledException or SocketException or ObjectDisposedException)
-        {
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
+    protected override async Task ServeAsync(TcpClient client)
     {
         using (client)
         {
@@ -73,14 +40,14 @@ public sealed class TasIoStandIn : IAsyncDisposable
             {
                 while (true)
                 {
-                    await stream.ReadExactlyAsync(request, _stop.Token);
+                    await stream.ReadExactlyAsync(request, Stopping);
                     var answer = Answer(request);
                     var reply = new byte[7 + answer.Length];
                     request.AsSpan(0, 4).CopyTo(reply); // transaction and protocol ids are echoed
                     BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(4), (ushort)(answer.Length + 1));
                     reply[6] = request[6];
                     answer.CopyTo(reply, 7);
-                    await stream.WriteAsync(reply, _stop.Token);
+                    await stream.WriteAsync(reply, Stopping);
                 }
             }
             catch (Exception exception) when (exception is OperationCanceledException or IOException or EndOfStreamException)

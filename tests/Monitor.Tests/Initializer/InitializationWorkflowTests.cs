@@ -1,0 +1,295 @@
+using System.Security.Cryptography;
+using Microsoft.Data.Sqlite;
+using Monitor.Application.Settings;
+using Monitor.Application.Users;
+using Monitor.Core.Licensing;
+using Monitor.Infrastructure.Database;
+using Monitor.Infrastructure.Licensing;
+using Monitor.Infrastructure.Security;
+using Monitor.Initializer;
+
+namespace Monitor.Tests.Initializer;
+
+/// <summary>
+/// The setup through DefaultInitializationOperations over temp folders; only what needs Windows and
+/// a valid licence, which cannot be made here, are stood in for.
+/// </summary>
+public sealed class InitializationWorkflowTests : IDisposable
+{
+    private const string MachineId = "TEST-MACHINE-0001";
+    private const string Password = "Correct-Horse-42";
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "rcs-tests", Guid.NewGuid().ToString("N"));
+    private readonly InitializerPaths _paths;
+    private readonly MemoryRegistry _registry = new();
+    private readonly FixedHealth _health = new();
+    private readonly List<DefaultInitializationOperations> _created = [];
+
+    public InitializationWorkflowTests()
+    {
+        _paths = InitializerPaths.Create(Path.Combine(_root, "ProgramData"), Path.Combine(_root, "App"));
+        Directory.CreateDirectory(_paths.ApplicationDirectory);
+        File.WriteAllText(_paths.ConsoleExecutablePath, string.Empty);
+        File.WriteAllText(_paths.ConsoleGuardianExecutablePath, string.Empty);
+        // A throwaway key that signed nothing: no licence can pass with it.
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        File.WriteAllText(_paths.BundledPublicKeyPath, key.ExportSubjectPublicKeyInfoPem());
+    }
+
+    [Fact]
+    public async Task Setup_runs_the_eight_steps_in_order_and_keeps_machine_id_and_report()
+    {
+        var operations = new HereOperations(CreateOperations()) { LicenseIssued = true };
+        var workflow = new InitializationWorkflow(operations);
+        var request = Request("admin01", Password, ConsoleStartupMode.Dashboard, [1]);
+
+        while (!workflow.IsComplete)
+        {
+            var step = workflow.CurrentStep;
+            var result = await workflow.RunCurrentStepAsync(request);
+            Assert.True(result.Succeeded, step + ": " + result.Message);
+        }
+
+        Assert.Equal(Enum.GetValues<InitializationStep>(), operations.Calls);
+        Assert.Equal(MachineId, workflow.MachineId);
+        Assert.True(File.Exists(_paths.PublicKeyPath));
+        Assert.Equal(
+            new ConsoleStartupConfigurator(_paths.ConsoleExecutablePath, _paths.ConsoleGuardianExecutablePath, _registry).ExpectedCommand,
+            _registry.Command);
+        Assert.StartsWith(_paths.ReportDirectory, workflow.ReportPath);
+        Assert.Contains(MachineId, File.ReadAllText(workflow.ReportPath!));
+        var database = new DatabaseInitializer(_paths.DatabasePath);
+        var admin = await new UserRepository(database).FindByUsernameAsync("admin01");
+        Assert.Equal(UserRole.Administrator, admin!.User.Role);
+        Assert.Equal(ConsoleStartupMode.Dashboard, (await new ConsolePreferencesRepository(database).GetAsync()).StartupMode);
+
+        // Complete: no step runs again, the kept values come back.
+        var again = await workflow.RunCurrentStepAsync(request);
+        Assert.True(again.Succeeded);
+        Assert.Equal((MachineId, workflow.ReportPath), (again.Value, again.ArtifactPath));
+        Assert.Equal(8, operations.Calls.Count);
+    }
+
+    [Fact]
+    public async Task Missing_administrator_input_is_refused_before_the_step_runs()
+    {
+        var operations = new HereOperations(CreateOperations());
+        var workflow = await WalkToAsync(operations, InitializationStep.Administrator);
+
+        var result = await workflow.RunCurrentStepAsync(Request(" ", Password));
+
+        Assert.False(result.Succeeded);
+        Assert.Equal(InitializationStep.Administrator, workflow.CurrentStep);
+        Assert.DoesNotContain(InitializationStep.Administrator, operations.Calls);
+        Assert.False(File.Exists(_paths.MarkerPath));
+    }
+
+    [Fact]
+    public async Task Failed_step_stays_current_and_is_run_again()
+    {
+        var operations = new HereOperations(CreateOperations());
+        var workflow = await WalkToAsync(operations, InitializationStep.Administrator);
+
+        // UserManagementService's password rule fails the step itself.
+        var weak = await workflow.RunCurrentStepAsync(Request("admin01", "short"));
+        Assert.False(weak.Succeeded);
+        Assert.Equal(InitializationStep.Administrator, workflow.CurrentStep);
+
+        Assert.True((await workflow.RunCurrentStepAsync(Request("admin01", Password))).Succeeded);
+        Assert.Equal(InitializationStep.MachineIdentity, workflow.CurrentStep);
+    }
+
+    [Fact]
+    public async Task Licence_that_fails_the_check_is_refused_and_nothing_is_installed()
+    {
+        var operations = new HereOperations(CreateOperations());
+        var workflow = await WalkToAsync(operations, InitializationStep.License);
+
+        var result = await workflow.RunCurrentStepAsync(Request("admin01", Password, license: "{\"not\":\"a licence\"}"u8.ToArray()));
+
+        Assert.False(result.Succeeded);
+        Assert.Contains(InitializationStep.License, operations.Calls);
+        Assert.Equal(InitializationStep.License, workflow.CurrentStep);
+        Assert.False(File.Exists(_paths.LicensePath));
+    }
+
+    [Fact]
+    public async Task Administrator_step_run_again_finds_the_administrator_this_setup_made()
+    {
+        var request = new AdministratorInitializationRequest("admin01", Password, ConsoleStartupMode.Focus);
+        Assert.True((await CreateOperations().CreateAdministratorAsync(request, default)).Succeeded);
+
+        // A new run, as after the setup was closed to fetch the licence.
+        var rerun = await CreateOperations().CreateAdministratorAsync(request with { StartupMode = ConsoleStartupMode.Dashboard }, default);
+
+        Assert.True(rerun.Succeeded, rerun.Message);
+        var preferences = new ConsolePreferencesRepository(new DatabaseInitializer(_paths.DatabasePath));
+        Assert.Equal(ConsoleStartupMode.Dashboard, (await preferences.GetAsync()).StartupMode);
+
+        // Without the marker the users are not this setup's, and the database is not taken over.
+        File.Delete(_paths.MarkerPath);
+        Assert.False((await CreateOperations().CreateAdministratorAsync(request, default)).Succeeded);
+    }
+
+    [Fact]
+    public async Task Unhealthy_install_is_reported_by_name_and_the_setup_does_not_finish()
+    {
+        var operations = new HereOperations(CreateOperations()) { LicenseIssued = true };
+        var workflow = await WalkToAsync(operations, InitializationStep.HealthReport);
+        _health.Snapshot = InitializationHealthSnapshot.Healthy with { ServiceRunning = false };
+
+        var result = await workflow.RunCurrentStepAsync(Request("admin01", Password));
+
+        Assert.False(result.Succeeded);
+        Assert.Contains("Monitor.Service", result.Message);
+        Assert.False(workflow.IsComplete);
+        Assert.Single(Directory.GetFiles(_paths.ReportDirectory));
+    }
+
+    [Fact]
+    public async Task Repair_stops_at_the_first_failure_and_otherwise_repairs_startup()
+    {
+        var operations = new HereOperations(CreateOperations())
+        {
+            ServiceResult = InitializationOperationResult.Failure("sc create 失败")
+        };
+        var runner = new DeploymentRepairRunner(operations);
+
+        var failed = await runner.RunAsync();
+        Assert.Equal("sc create 失败", failed.Message);
+        Assert.Equal([InitializationStep.Environment, InitializationStep.Service], operations.Calls);
+        Assert.Null(_registry.Command);
+
+        operations.ServiceResult = InitializationOperationResult.Success("ok");
+        var repaired = await runner.RunAsync();
+        Assert.True(repaired.Succeeded);
+        Assert.Equal("RCS.Monitor.Service", repaired.Value);
+        Assert.NotNull(_registry.Command);
+    }
+
+    public void Dispose()
+    {
+        _created.ForEach(operations => operations.Dispose());
+        // Pooled connections keep the database file open, which would stop the folder's removal.
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    private static InitializationRequest Request(
+        string username,
+        string password,
+        ConsoleStartupMode mode = ConsoleStartupMode.Focus,
+        byte[]? license = null) =>
+        new(username, password, mode, license ?? []);
+
+    private static async Task<InitializationWorkflow> WalkToAsync(HereOperations operations, InitializationStep step)
+    {
+        var workflow = new InitializationWorkflow(operations);
+        var request = Request("admin01", Password, license: [1]);
+        while (workflow.CurrentStep != step)
+        {
+            Assert.True((await workflow.RunCurrentStepAsync(request)).Succeeded);
+        }
+
+        return workflow;
+    }
+
+    /// <summary>As CreateDefault builds it, over the temp folders and this test's stand-ins.</summary>
+    private DefaultInitializationOperations CreateOperations()
+    {
+        var machineId = new FixedMachineId();
+        var directories = new InitializationDirectoryManager(_paths);
+        var database = new DatabaseInitializer(_paths.DatabasePath);
+        var users = new UserRepository(database);
+        var preferences = new ConsolePreferencesRepository(database);
+        var administrator = new RecoverableFirstAdministratorProvisioner(
+            _paths,
+            directories,
+            database,
+            users,
+            preferences,
+            new FirstAdministratorProvisioner(database, new UserManagementService(users, new Pbkdf2PasswordHasher()), preferences));
+        var license = new InitializerLicenseManager(
+            new LicenseManagementService(
+                new FileEcdsaLicenseValidator(_paths.PublicKeyPath),
+                machineId,
+                new DeviceRepository(database),
+                new SqliteLicenseStateStore(database),
+                new LicenseRuntimeOptions(_paths.LicensePath, TimeSpan.FromMinutes(5))),
+            machineId);
+        var operations = new DefaultInitializationOperations(
+            new WindowsInitializationEnvironmentInspector(_paths),
+            directories,
+            administrator,
+            license,
+            new WindowsServiceInstaller(_paths.ServiceExecutablePath, new SystemProcessRunner()),
+            new ConsoleStartupConfigurator(_paths.ConsoleExecutablePath, _paths.ConsoleGuardianExecutablePath, _registry),
+            new InitializationHealthReporter(_paths, directories, machineId, _health));
+        _created.Add(operations);
+        return operations;
+    }
+
+    /// <summary>Real operations but for Windows and, once LicenseIssued, the licence; records each step run.</summary>
+    private sealed class HereOperations(DefaultInitializationOperations real) : IInitializationOperations
+    {
+        public List<InitializationStep> Calls { get; } = [];
+
+        public bool LicenseIssued { get; init; }
+
+        public InitializationOperationResult ServiceResult { get; set; } = InitializationOperationResult.Success("sc stand-in");
+
+        public Task<InitializationOperationResult> InspectEnvironmentAsync(CancellationToken cancellationToken) =>
+            Record(InitializationStep.Environment, Task.FromResult(InitializationOperationResult.Success("Windows stand-in")));
+
+        public Task<InitializationOperationResult> PrepareDirectoriesAsync(CancellationToken cancellationToken) =>
+            Record(InitializationStep.Directories, real.PrepareDirectoriesAsync(cancellationToken));
+
+        public Task<InitializationOperationResult> CreateAdministratorAsync(
+            AdministratorInitializationRequest request, CancellationToken cancellationToken) =>
+            Record(InitializationStep.Administrator, real.CreateAdministratorAsync(request, cancellationToken));
+
+        public Task<InitializationOperationResult> GetMachineIdentityAsync(CancellationToken cancellationToken) =>
+            Record(InitializationStep.MachineIdentity, real.GetMachineIdentityAsync(cancellationToken));
+
+        public Task<InitializationOperationResult> ImportLicenseAsync(byte[] content, CancellationToken cancellationToken) =>
+            Record(InitializationStep.License, LicenseIssued
+                ? Task.FromResult(InitializationOperationResult.Success("licence stand-in"))
+                : real.ImportLicenseAsync(content, cancellationToken));
+
+        public Task<InitializationOperationResult> InstallServiceAsync(CancellationToken cancellationToken) =>
+            Record(InitializationStep.Service, Task.FromResult(ServiceResult));
+
+        public Task<InitializationOperationResult> ConfigureStartupAsync(CancellationToken cancellationToken) =>
+            Record(InitializationStep.Startup, real.ConfigureStartupAsync(cancellationToken));
+
+        public Task<InitializationOperationResult> RunHealthCheckAsync(CancellationToken cancellationToken) =>
+            Record(InitializationStep.HealthReport, real.RunHealthCheckAsync(cancellationToken));
+
+        private Task<InitializationOperationResult> Record(InitializationStep step, Task<InitializationOperationResult> result)
+        {
+            Calls.Add(step);
+            return result;
+        }
+    }
+
+    private sealed class MemoryRegistry : IConsoleStartupRegistry
+    {
+        public string? Command { get; private set; }
+
+        public string? Read() => Command;
+
+        public void Write(string command) => Command = command;
+    }
+
+    private sealed class FixedHealth : IInitializationHealthSource
+    {
+        public InitializationHealthSnapshot Snapshot { get; set; } = InitializationHealthSnapshot.Healthy;
+
+        public Task<InitializationHealthSnapshot> ReadAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(Snapshot);
+    }
+
+    private sealed class FixedMachineId : IMachineIdProvider
+    {
+        public string GetMachineId() => MachineId;
+    }
+}

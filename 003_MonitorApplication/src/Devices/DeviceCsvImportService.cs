@@ -29,10 +29,6 @@ public sealed class DeviceCsvImportService
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(stream);
-        if (!string.Equals(Path.GetExtension(fileName), ".csv", StringComparison.OrdinalIgnoreCase))
-        {
-            throw new ArgumentException("Only a .csv file can be imported.", nameof(fileName));
-        }
 
         var document = await _reader.ReadAsync(stream, cancellationToken);
         if (document.Rows.Count == 0)

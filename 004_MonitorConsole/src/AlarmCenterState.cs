@@ -23,10 +23,10 @@ public sealed class AlarmCenterState
     {
         ArgumentNullException.ThrowIfNull(activeAlarms);
         var alarms = activeAlarms.ToArray();
-        // Both Active and Processing count as active; any other status rejects the whole batch and
+        // Both New and Processing count as active; any other status rejects the whole batch and
         // leaves the previous items unchanged.
         if (alarms.Any(item =>
-                item.Status is not AlarmStatus.Active and not AlarmStatus.Processing))
+                item.Status is not AlarmStatus.New and not AlarmStatus.Processing))
         {
             throw new ArgumentException(
                 "Only active alarms can appear in the alarm center.",

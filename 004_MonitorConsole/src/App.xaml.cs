@@ -8,7 +8,7 @@ namespace Monitor.Console;
 /// <summary>
 /// WPF 应用程序入口。
 /// </summary>
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     private NamedPipeRuntimeCommandClient? _runtimeTransport;
 

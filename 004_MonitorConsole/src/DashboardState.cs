@@ -1,3 +1,5 @@
+using Monitor.Console.ViewModels;
+
 namespace Monitor.Console;
 
 public enum DashboardCategory
@@ -8,7 +10,8 @@ public enum DashboardCategory
     Fault,
     PowerOff,
     IoOffline,
-    SignalInvalid
+    SignalInvalid,
+    Unknown
 }
 
 public enum DashboardSort

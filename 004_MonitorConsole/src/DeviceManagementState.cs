@@ -64,7 +64,7 @@ public sealed class DeviceManagementState
 
         // Any other outcome carries the device's current record, which is restored and selected so
         // the list reflects the server state.
-        if (result.Outcome == DeviceDeleteOutcome.Deleted)
+        if (result.Outcome == DeviceDeleteOutcome.PhysicallyDeleted)
         {
             _items = _items.Where(item => item.Id != result.Device.Id).ToArray();
             if (SelectedDevice?.Id == result.Device.Id)

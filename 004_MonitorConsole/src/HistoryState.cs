@@ -56,8 +56,8 @@ public sealed class HistoryState
     public string CategoryLabel => Category switch
     {
         HistoryCategory.Fault => "故障",
-        HistoryCategory.CommunicationException => "通信异常",
-        HistoryCategory.RemoteViewing => "远程查看",
+        HistoryCategory.Communication => "通信异常",
+        HistoryCategory.RemoteAccess => "远程查看",
         HistoryCategory.System => "系统事件",
         _ => throw new ArgumentOutOfRangeException()
     };

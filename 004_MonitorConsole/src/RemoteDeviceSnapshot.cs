@@ -23,11 +23,11 @@ public sealed record RemoteDeviceSnapshot(
     /// </summary>
     public string ProductionStateLabel => ProductionState switch
     {
-        ProductionState.Production => "生产中",
+        ProductionState.Producing => "生产中",
         ProductionState.Standby => "待机",
         ProductionState.Fault => "故障",
-        ProductionState.Shutdown => "关机",
-        ProductionState.SignalError => "信号异常",
+        ProductionState.PowerOff => "关机",
+        ProductionState.SignalInvalid => "信号异常",
         _ => "状态未知"
     };
 
@@ -52,7 +52,7 @@ public sealed record RemoteDeviceSnapshot(
     {
         KvmHealthStatus.Online => "KVM 在线",
         KvmHealthStatus.Starting => "KVM 启动中",
-        KvmHealthStatus.Error => "KVM 异常",
+        KvmHealthStatus.Degraded => "KVM 异常",
         _ => "KVM 离线"
     };
 

@@ -35,7 +35,7 @@ public sealed class RuntimeConsoleClientTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _database = await TempDatabase.CreateAsync();
-        _rig = await RuntimeRig.StartAsync(_database.Database, new TestLicense(10));
+        _rig = await RuntimeRig.StartAsync(_database);
         var users = new UserManagementService(new UserRepository(_database.Database), new Pbkdf2PasswordHasher());
         await users.CreateFirstAdministratorAsync("admin", AdminPassword, Now);
         _sessions = new RuntimeSessionService(users);

@@ -1,28 +1,31 @@
 using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Data.Sqlite;
 using Monitor.Application.Settings;
 using Monitor.Application.Users;
-using Monitor.Core.Licensing;
 using Monitor.Infrastructure.Database;
 using Monitor.Infrastructure.Licensing;
 using Monitor.Infrastructure.Security;
 using Monitor.Initializer;
+using Monitor.Tests.Licensing;
 
 namespace Monitor.Tests.Initializer;
 
 /// <summary>
-/// The setup through DefaultInitializationOperations over temp folders; only what needs Windows and
-/// a valid licence, which cannot be made here, are stood in for.
+/// The setup through DefaultInitializationOperations over temp folders; only what needs Windows is
+/// stood in for. The licence is signed by a throwaway key whose public half is the bundled key.
 /// </summary>
 public sealed class InitializationWorkflowTests : IDisposable
 {
-    private const string MachineId = "TEST-MACHINE-0001";
+    private const string MachineId = TestLicense.MachineId;
     private const string Password = "Correct-Horse-42";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rcs-tests", Guid.NewGuid().ToString("N"));
     private readonly InitializerPaths _paths;
     private readonly MemoryRegistry _registry = new();
     private readonly FixedHealth _health = new();
     private readonly List<DefaultInitializationOperations> _created = [];
+    private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly byte[] _license;
 
     public InitializationWorkflowTests()
     {
@@ -30,17 +33,17 @@ public sealed class InitializationWorkflowTests : IDisposable
         Directory.CreateDirectory(_paths.ApplicationDirectory);
         File.WriteAllText(_paths.ConsoleExecutablePath, string.Empty);
         File.WriteAllText(_paths.ConsoleGuardianExecutablePath, string.Empty);
-        // A throwaway key that signed nothing: no licence can pass with it.
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        File.WriteAllText(_paths.BundledPublicKeyPath, key.ExportSubjectPublicKeyInfoPem());
+        // Made in memory for this test only; the directory step copies it to PublicKeyPath.
+        File.WriteAllText(_paths.BundledPublicKeyPath, _key.ExportSubjectPublicKeyInfoPem());
+        _license = Encoding.UTF8.GetBytes(TestLicense.Sign(_key, TestLicense.Payload(DateTimeOffset.UtcNow)));
     }
 
     [Fact]
     public async Task Setup_runs_the_eight_steps_in_order_and_keeps_machine_id_and_report()
     {
-        var operations = new HereOperations(CreateOperations()) { LicenseIssued = true };
+        var operations = new HereOperations(CreateOperations());
         var workflow = new InitializationWorkflow(operations);
-        var request = Request("admin01", Password, ConsoleStartupMode.Dashboard, [1]);
+        var request = Request("admin01", Password, ConsoleStartupMode.Dashboard);
 
         while (!workflow.IsComplete)
         {
@@ -52,6 +55,7 @@ public sealed class InitializationWorkflowTests : IDisposable
         Assert.Equal(Enum.GetValues<InitializationStep>(), operations.Calls);
         Assert.Equal(MachineId, workflow.MachineId);
         Assert.True(File.Exists(_paths.PublicKeyPath));
+        Assert.Equal(_license, File.ReadAllBytes(_paths.LicensePath));
         Assert.Equal(
             new ConsoleStartupConfigurator(_paths.ConsoleExecutablePath, _paths.ConsoleGuardianExecutablePath, _registry).ExpectedCommand,
             _registry.Command);
@@ -133,7 +137,7 @@ public sealed class InitializationWorkflowTests : IDisposable
     [Fact]
     public async Task Unhealthy_install_is_reported_by_name_and_the_setup_does_not_finish()
     {
-        var operations = new HereOperations(CreateOperations()) { LicenseIssued = true };
+        var operations = new HereOperations(CreateOperations());
         var workflow = await WalkToAsync(operations, InitializationStep.HealthReport);
         _health.Snapshot = InitializationHealthSnapshot.Healthy with { ServiceRunning = false };
 
@@ -172,19 +176,20 @@ public sealed class InitializationWorkflowTests : IDisposable
         // Pooled connections keep the database file open, which would stop the folder's removal.
         SqliteConnection.ClearAllPools();
         Directory.Delete(_root, recursive: true);
+        _key.Dispose();
     }
 
-    private static InitializationRequest Request(
+    private InitializationRequest Request(
         string username,
         string password,
         ConsoleStartupMode mode = ConsoleStartupMode.Focus,
         byte[]? license = null) =>
-        new(username, password, mode, license ?? []);
+        new(username, password, mode, license ?? _license);
 
-    private static async Task<InitializationWorkflow> WalkToAsync(HereOperations operations, InitializationStep step)
+    private async Task<InitializationWorkflow> WalkToAsync(HereOperations operations, InitializationStep step)
     {
         var workflow = new InitializationWorkflow(operations);
-        var request = Request("admin01", Password, license: [1]);
+        var request = Request("admin01", Password);
         while (workflow.CurrentStep != step)
         {
             Assert.True((await workflow.RunCurrentStepAsync(request)).Succeeded);
@@ -228,12 +233,10 @@ public sealed class InitializationWorkflowTests : IDisposable
         return operations;
     }
 
-    /// <summary>Real operations but for Windows and, once LicenseIssued, the licence; records each step run.</summary>
+    /// <summary>Real operations but for Windows; records each step run.</summary>
     private sealed class HereOperations(DefaultInitializationOperations real) : IInitializationOperations
     {
         public List<InitializationStep> Calls { get; } = [];
-
-        public bool LicenseIssued { get; init; }
 
         public InitializationOperationResult ServiceResult { get; set; } = InitializationOperationResult.Success("sc stand-in");
 
@@ -251,9 +254,7 @@ public sealed class InitializationWorkflowTests : IDisposable
             Record(InitializationStep.MachineIdentity, real.GetMachineIdentityAsync(cancellationToken));
 
         public Task<InitializationOperationResult> ImportLicenseAsync(byte[] content, CancellationToken cancellationToken) =>
-            Record(InitializationStep.License, LicenseIssued
-                ? Task.FromResult(InitializationOperationResult.Success("licence stand-in"))
-                : real.ImportLicenseAsync(content, cancellationToken));
+            Record(InitializationStep.License, real.ImportLicenseAsync(content, cancellationToken));
 
         public Task<InitializationOperationResult> InstallServiceAsync(CancellationToken cancellationToken) =>
             Record(InitializationStep.Service, Task.FromResult(ServiceResult));
@@ -286,10 +287,5 @@ public sealed class InitializationWorkflowTests : IDisposable
 
         public Task<InitializationHealthSnapshot> ReadAsync(CancellationToken cancellationToken = default) =>
             Task.FromResult(Snapshot);
-    }
-
-    private sealed class FixedMachineId : IMachineIdProvider
-    {
-        public string GetMachineId() => MachineId;
     }
 }

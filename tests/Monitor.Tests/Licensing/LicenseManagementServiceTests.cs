@@ -134,9 +134,4 @@ public sealed class LicenseManagementServiceTests : IAsyncLifetime
         new DeviceRepository(_temp.Database),
         new SqliteLicenseStateStore(_temp.Database),
         new LicenseRuntimeOptions(LicensePath, TimeSpan.FromMinutes(5), ["MONITORING"]));
-
-    private sealed class FixedMachineId : IMachineIdProvider
-    {
-        public string GetMachineId() => TestLicense.MachineId;
-    }
 }

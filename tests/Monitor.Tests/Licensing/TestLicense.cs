@@ -22,3 +22,11 @@ internal static class TestLicense
             1, algorithm, Convert.ToBase64String(bytes), Convert.ToBase64String(signature)));
     }
 }
+
+/// <summary>
+/// The machine that the test licences are issued for.
+/// </summary>
+internal sealed class FixedMachineId : IMachineIdProvider
+{
+    public string GetMachineId() => TestLicense.MachineId;
+}

@@ -2,7 +2,6 @@ using System.Text;
 using Monitor.Application.Alarms;
 using Monitor.Application.Devices;
 using Monitor.Application.History;
-using Monitor.Application.Licensing;
 using Monitor.Core.Alarms;
 using Monitor.Core.Kvm;
 using Monitor.Core.Models;
@@ -25,13 +24,12 @@ public sealed class MonitoringRuntimeTests
     public async Task Red_lamp_raises_one_stored_alarm_that_handling_and_lamp_off_recover_also_across_restarts()
     {
         using var db = await TempDatabase.CreateAsync();
-        var license = new TestLicense(10);
         await using var io = RuntimeRig.StartIo("127.0.0.21", 5000, 0, 0);
         await using var kvm = RuntimeRig.StartKvm("127.0.0.22");
         var user = await new UserRepository(db.Database).CreateOperatorAsync("op", "hash", Now);
         var store = new AlarmEventRepository(db.Database);
 
-        await using (var rig = await RuntimeRig.StartAsync(db.Database, license))
+        await using (var rig = await RuntimeRig.StartAsync(db))
         {
             await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D1", "127.0.0.21", "127.0.0.22"), Now);
             var device = await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Fault && item.KvmStatus == KvmHealthStatus.Online);
@@ -57,7 +55,7 @@ public sealed class MonitoringRuntimeTests
 
         // The red lamp stays on over a restart: the stored alarm is taken up again, not raised twice.
         var open = Assert.Single(await store.LoadActiveAlarmsAsync());
-        await using (var rig = await RuntimeRig.StartAsync(db.Database, license))
+        await using (var rig = await RuntimeRig.StartAsync(db))
         {
             var device = await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Fault);
             Assert.Equal(open.Id, device.CurrentAlarm!.AlarmId);
@@ -65,7 +63,7 @@ public sealed class MonitoringRuntimeTests
 
         // Gone off while the service was down: the first state after the restart recovers it.
         io.SetValues(0, 5000, 0);
-        await using (var rig = await RuntimeRig.StartAsync(db.Database, license))
+        await using (var rig = await RuntimeRig.StartAsync(db))
         {
             var device = await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Standby);
             Assert.Null(device.CurrentAlarm);
@@ -81,7 +79,7 @@ public sealed class MonitoringRuntimeTests
     {
         using var db = await TempDatabase.CreateAsync();
         var io = RuntimeRig.StartIo("127.0.0.31", 0, 0, 5000);
-        await using var rig = await RuntimeRig.StartAsync(db.Database, new TestLicense(10));
+        await using var rig = await RuntimeRig.StartAsync(db);
         await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D1", "127.0.0.31", "127.0.0.32"), Now);
         await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Producing);
 
@@ -97,7 +95,7 @@ public sealed class MonitoringRuntimeTests
     {
         using var db = await TempDatabase.CreateAsync();
         await using var io = RuntimeRig.StartIo("127.0.0.41", 1234, 2345, 3456);
-        await using var rig = await RuntimeRig.StartAsync(db.Database, new TestLicense(10));
+        await using var rig = await RuntimeRig.StartAsync(db);
         var devices = rig.Get<DeviceManagementService>();
         var id = (await devices.CreateAsync(RuntimeRig.Device("D1", "127.0.0.41", "127.0.0.42"), Now)).Id;
         Assert.True(await IsMonitoredAsync(rig, "D1"));
@@ -119,18 +117,17 @@ public sealed class MonitoringRuntimeTests
     public async Task Without_a_valid_licence_nothing_is_monitored_until_a_recheck_finds_one()
     {
         using var db = await TempDatabase.CreateAsync();
-        var license = new TestLicense(10) { OnDisk = new RuntimeLicenseStatus(RuntimeLicenseState.Missing, "none") };
-        await license.InitializeAsync();
-        await using var rig = await RuntimeRig.StartAsync(db.Database, license);
+        await using var rig = await RuntimeRig.StartAsync(db, null);
         await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D1", "127.0.0.51", "127.0.0.52"), Now);
         Assert.False(await IsMonitoredAsync(rig, "D1"));
         Assert.Equal(0, await rig.Get<IDeviceCapacityProvider>().GetMaxDevicesAsync());
 
-        license.OnDisk = new RuntimeLicenseStatus(RuntimeLicenseState.Valid, "OK", MaxDevices: 10);
+        rig.WriteLicense(10, Now.AddDays(1));
         await rig.Get<LicenseLifecycleCoordinator>().RefreshAsync();
         Assert.True(await IsMonitoredAsync(rig, "D1"));
 
-        license.OnDisk = new RuntimeLicenseStatus(RuntimeLicenseState.Expired, "expired");
+        // Signed but past its expiry.
+        rig.WriteLicense(10, Now.AddDays(-1));
         await rig.Get<LicenseLifecycleCoordinator>().RefreshAsync();
         Assert.False(await IsMonitoredAsync(rig, "D1"));
     }
@@ -139,7 +136,7 @@ public sealed class MonitoringRuntimeTests
     public async Task Csv_import_creates_rows_fails_refused_ones_and_skips_those_beyond_licensed_capacity()
     {
         using var db = await TempDatabase.CreateAsync();
-        await using var rig = await RuntimeRig.StartAsync(db.Database, new TestLicense(3));
+        await using var rig = await RuntimeRig.StartAsync(db, 3);
         await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D0", "127.0.0.60", "127.0.0.70"), Now);
         var csv = "DeviceCode,Site,Workshop,Line,IoIp,IoPort,ModbusUnitId,AiRangeMaxVolt,KvmIp,RedChannel,YellowChannel,GreenChannel,OnThresholdMv,OffThresholdMv\n"
             + "D1,S,W,L,127.0.0.61,10123,1,10,127.0.0.71,1,2,3,3000,1000\n"

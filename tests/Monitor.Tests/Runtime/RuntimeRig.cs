@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Security.Cryptography;
 using DeviceStandIn;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -11,9 +12,11 @@ using Monitor.Application.Licensing;
 using Monitor.Application.Runtime;
 using Monitor.Core.Interfaces;
 using Monitor.Core.Kvm;
+using Monitor.Core.Licensing;
 using Monitor.Infrastructure.Database;
 using Monitor.Infrastructure.Imports;
 using Monitor.Infrastructure.Kvm;
+using Monitor.Infrastructure.Licensing;
 using Monitor.Infrastructure.Modbus;
 using Monitor.Service.Devices;
 using Monitor.Service.Kvm;
@@ -21,12 +24,13 @@ using Monitor.Service.Licensing;
 using Monitor.Service.Rpc;
 using Monitor.Service.Runtime;
 using Monitor.Service.Sessions;
+using Monitor.Tests.Licensing;
 
 namespace Monitor.Tests.Runtime;
 
 /// <summary>
-/// The service's monitoring part joined as Program.cs joins it, with short intervals, a settable
-/// licence and the events kept for inspection.
+/// The service's monitoring part joined as Program.cs joins it, with short intervals, the real
+/// licence check over licences signed with a throwaway key, and the events kept for inspection.
 /// </summary>
 internal sealed class RuntimeRig : IAsyncDisposable
 {
@@ -34,6 +38,7 @@ internal sealed class RuntimeRig : IAsyncDisposable
     public const int KvmPort = 18080;
 
     private static readonly TimeSpan Short = TimeSpan.FromMilliseconds(30);
+    private static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly ServiceProvider _services;
     private readonly IHostedService[] _hosted;
 
@@ -45,12 +50,19 @@ internal sealed class RuntimeRig : IAsyncDisposable
 
     public ConcurrentQueue<string> Events => Get<TestEvents>().Types;
 
-    public static async Task<RuntimeRig> StartAsync(DatabaseInitializer database, TestLicense license)
+    /// <summary>Starts with a licence for maxDevices checked, or with none when it is null.</summary>
+    public static async Task<RuntimeRig> StartAsync(TempDatabase database, int? maxDevices = 10)
     {
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddSingleton(database);
-        services.AddSingleton<ILicenseRuntimeService>(license);
+        services.AddSingleton(database.Database);
+        services.AddSingleton(new LicenseRuntimeOptions(
+            Path.Combine(database.Directory, "license.lic"), TimeSpan.FromMinutes(5), ["MONITORING", "REMOTE_KVM"]));
+        services.AddSingleton<ILicenseValidator>(new EcdsaLicenseValidator(Key.ExportSubjectPublicKeyInfoPem()));
+        services.AddSingleton<IMachineIdProvider, FixedMachineId>();
+        services.AddSingleton<ILicenseStateStore, SqliteLicenseStateStore>();
+        services.AddSingleton<LicenseManagementService>();
+        services.AddSingleton<ILicenseRuntimeService>(provider => provider.GetRequiredService<LicenseManagementService>());
         services.AddSingleton<TestEvents>();
         services.AddSingleton<IRpcEventPublisher>(provider => provider.GetRequiredService<TestEvents>());
         services.AddSingleton<IDeviceRepository, DeviceRepository>();
@@ -78,6 +90,12 @@ internal sealed class RuntimeRig : IAsyncDisposable
         services.AddHostedService<DeviceConfigurationHostedService>();
         services.AddHostedService<MonitoringRuntimeHostedService>();
         var rig = new RuntimeRig(services.BuildServiceProvider());
+        if (maxDevices is { } max)
+        {
+            rig.WriteLicense(max, DateTimeOffset.UtcNow.AddDays(1));
+        }
+
+        await rig.Get<LicenseManagementService>().InitializeAsync();
         foreach (var hosted in rig._hosted)
         {
             await hosted.StartAsync(CancellationToken.None);
@@ -87,6 +105,11 @@ internal sealed class RuntimeRig : IAsyncDisposable
     }
 
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    /// <summary>Puts a signed licence where the next check reads it.</summary>
+    public void WriteLicense(int maxDevices, DateTimeOffset expiresAt) =>
+        File.WriteAllText(Get<LicenseRuntimeOptions>().LicensePath, TestLicense.Sign(Key,
+            TestLicense.Payload(DateTimeOffset.UtcNow.AddDays(-2)) with { ExpiresAt = expiresAt, MaxDevices = maxDevices }));
 
     public static DeviceDefinition Device(string code, string ioIp, string kvmIp) =>
         new(code, "S1", "W1", "L1", ioIp, 10123, 1, 10, kvmIp, null, null, null, null, 1, 2, 3, 3000, 1000);
@@ -143,24 +166,4 @@ internal sealed class TestEvents : IRpcEventPublisher
     public ConcurrentQueue<string> Types { get; } = new();
 
     public void Publish<T>(string eventType, T payload) => Types.Enqueue(eventType);
-}
-
-/// <summary>
-/// The licence as the service checks it: a check (InitializeAsync, RefreshAsync) makes what the
-/// test put in OnDisk the Current status.
-/// </summary>
-internal sealed class TestLicense(int maxDevices) : ILicenseRuntimeService
-{
-    public RuntimeLicenseStatus OnDisk { get; set; } = new(RuntimeLicenseState.Valid, "OK", MaxDevices: maxDevices);
-
-    public RuntimeLicenseStatus Current { get; private set; } = new(RuntimeLicenseState.Valid, "OK", MaxDevices: maxDevices);
-
-    public bool IsBusinessEnabled => Current.IsValid;
-
-    public Task<RuntimeLicenseStatus> InitializeAsync(CancellationToken cancellationToken = default) => RefreshAsync(cancellationToken);
-
-    public Task<RuntimeLicenseStatus> RefreshAsync(CancellationToken cancellationToken = default) => Task.FromResult(Current = OnDisk);
-
-    public Task<RuntimeLicenseImportResult> ImportAsync(byte[] content, CancellationToken cancellationToken = default) =>
-        throw new NotSupportedException();
 }

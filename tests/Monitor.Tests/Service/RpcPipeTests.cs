@@ -20,6 +20,7 @@ using Monitor.Service.Licensing;
 using Monitor.Service.Rpc;
 using Monitor.Service.Runtime;
 using Monitor.Service.Sessions;
+using Monitor.Tests.Licensing;
 
 namespace Monitor.Tests.Service;
 
@@ -238,10 +239,5 @@ public sealed class RpcPipeTests : IAsyncLifetime
         var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await client.ConnectAsync(5000, _stop.Token);
         return client;
-    }
-
-    private sealed class FixedMachineId : IMachineIdProvider
-    {
-        public string GetMachineId() => "TEST-MACHINE";
     }
 }

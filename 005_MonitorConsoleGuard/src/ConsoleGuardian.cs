@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace Monitor.ConsoleGuard;
@@ -23,13 +24,20 @@ public sealed class ConsoleGuardian
             while (true)
             {
                 var startedAt = Stopwatch.GetTimestamp();
-                int exitCode;
-                using (var process = Process.Start(new ProcessStartInfo(_options.ConsoleExecutablePath) { UseShellExecute = false })
-                    ?? throw new InvalidOperationException($"Could not start {_options.ConsoleExecutablePath}."))
+                string outcome;
+                try
                 {
+                    using var process = Process.Start(new ProcessStartInfo(_options.ConsoleExecutablePath) { UseShellExecute = false })
+                        ?? throw new InvalidOperationException($"Could not start {_options.ConsoleExecutablePath}.");
                     // Cancelling stops the guarding only: the operator's open console is left running.
                     await process.WaitForExitAsync(cancellationToken);
-                    exitCode = process.ExitCode;
+                    outcome = $"Console exited with code {process.ExitCode}";
+                }
+                catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
+                {
+                    // A removed or non-executable console file is retried like an exit, so the console
+                    // is guarded again as soon as the file is put right.
+                    outcome = $"Console could not start ({exception.Message})";
                 }
 
                 if (Stopwatch.GetElapsedTime(startedAt) >= _options.StableRunThreshold)
@@ -39,7 +47,7 @@ public sealed class ConsoleGuardian
 
                 var delay = _options.RestartDelays[Math.Min(RestartCount, _options.RestartDelays.Count - 1)];
                 RestartCount++;
-                Console.WriteLine($"Console exited with code {exitCode}; restart {RestartCount} in {delay.TotalSeconds:0.###} s.");
+                Console.WriteLine($"{outcome}; restart {RestartCount} in {delay.TotalSeconds:0.###} s.");
                 await Task.Delay(delay, cancellationToken);
             }
         }

@@ -57,6 +57,15 @@ public sealed class InitializationHealthReporter
                     new { GeneratedAt = generatedAt, MachineId = ReadMachineId(), Health = health },
                     ReportJson),
                 cancellationToken).ConfigureAwait(false);
+            // The marker that the administrator step wrote records where and when this setup reported.
+            if (await RecoverableFirstAdministratorProvisioner.ReadMarkerAsync(_paths.MarkerPath, cancellationToken)
+                .ConfigureAwait(false) is { } marker)
+            {
+                await RecoverableFirstAdministratorProvisioner.WriteMarkerAsync(
+                    _paths.MarkerPath,
+                    marker with { CompletedAt = generatedAt, ReportPath = reportPath },
+                    cancellationToken).ConfigureAwait(false);
+            }
         }
         catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException)

@@ -62,7 +62,7 @@ public sealed class InitializerLicenseManager : IDisposable
             // exception.
             return result.Imported
                 ? InitializationOperationResult.Success("License导入并验证成功。")
-                : InitializationOperationResult.Failure($"License验证失败：{result.Status.Message}。");
+                : InitializationOperationResult.Failure($"License验证失败：{result.Status.Message}");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

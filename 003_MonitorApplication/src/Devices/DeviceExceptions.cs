@@ -21,7 +21,7 @@ public sealed class DeviceCodeConflictException(string deviceCode)
 }
 
 public sealed class DeviceEndpointConflictException(string field, string value)
-    : Exception($"{field} {value} is already used by another device.")
+    : Exception($"{field} {value} is already in use.")
 {
     public string Field { get; } = field;
 

@@ -31,6 +31,26 @@ public sealed class ConsoleGuardianTests : IDisposable
         Assert.Equal(1, guardian.RestartCount);
     }
 
+    [Fact]
+    public async Task FailedStartIsRetriedLikeAnExit()
+    {
+        // Without the execute bit, as a console path given by hand may be.
+        var script = Path.Combine(_directory, "console.sh");
+        File.WriteAllText(script, "#!/bin/sh\n");
+        var guardian = new ConsoleGuardian(new ConsoleGuardianOptions(script, [TimeSpan.FromMilliseconds(50)], TimeSpan.FromMinutes(5)));
+
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var run = guardian.RunAsync(cancellation.Token);
+        while (guardian.RestartCount < 2 && !run.IsCompleted)
+        {
+            await Task.Delay(20);
+        }
+
+        cancellation.Cancel();
+        await run;
+        Assert.True(guardian.RestartCount >= 2);
+    }
+
     // The stand-in console logs each start time (ms) and exits at once.
     private async Task<(long[] Starts, ConsoleGuardian Guardian)> RunUntilFourStartsAsync(TimeSpan stableRunThreshold)
     {

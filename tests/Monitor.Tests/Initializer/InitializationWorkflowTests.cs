@@ -1,5 +1,5 @@
-using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Monitor.Application.Settings;
 using Monitor.Application.Users;
@@ -13,7 +13,8 @@ namespace Monitor.Tests.Initializer;
 
 /// <summary>
 /// The setup through DefaultInitializationOperations over temp folders; only what needs Windows is
-/// stood in for. The licence is signed by a throwaway key whose public half is the bundled key.
+/// stood in for. Nothing can sign for the bundled key, so the licence step refuses every licence and
+/// the steps after it are run on their own.
 /// </summary>
 public sealed class InitializationWorkflowTests : IDisposable
 {
@@ -24,8 +25,8 @@ public sealed class InitializationWorkflowTests : IDisposable
     private readonly MemoryRegistry _registry = new();
     private readonly FixedHealth _health = new();
     private readonly List<DefaultInitializationOperations> _created = [];
-    private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly byte[] _license;
+    private readonly byte[] _untrustedLicense =
+        Encoding.UTF8.GetBytes(TestLicense.SignUntrusted(TestLicense.Payload(DateTimeOffset.UtcNow)));
 
     public InitializationWorkflowTests()
     {
@@ -33,44 +34,30 @@ public sealed class InitializationWorkflowTests : IDisposable
         Directory.CreateDirectory(_paths.ApplicationDirectory);
         File.WriteAllText(_paths.ConsoleExecutablePath, string.Empty);
         File.WriteAllText(_paths.ConsoleGuardianExecutablePath, string.Empty);
-        // Made in memory for this test only; the directory step copies it to PublicKeyPath.
-        File.WriteAllText(_paths.BundledPublicKeyPath, _key.ExportSubjectPublicKeyInfoPem());
-        _license = Encoding.UTF8.GetBytes(TestLicense.Sign(_key, TestLicense.Payload(DateTimeOffset.UtcNow)));
+        // Only a public half whose private half is gone; the directory step copies it to PublicKeyPath.
+        File.WriteAllText(_paths.BundledPublicKeyPath, TestLicense.TrustedPublicKeyPem);
     }
 
     [Fact]
-    public async Task Setup_runs_the_eight_steps_in_order_and_keeps_machine_id_and_report()
+    public async Task Setup_runs_the_steps_in_order_and_the_licence_step_refuses_a_licence_it_cannot_trust()
     {
         var operations = new HereOperations(CreateOperations());
-        var workflow = new InitializationWorkflow(operations);
-        var request = Request("admin01", Password, ConsoleStartupMode.Dashboard);
+        var workflow = await WalkToAsync(operations, InitializationStep.License);
 
-        while (!workflow.IsComplete)
-        {
-            var step = workflow.CurrentStep;
-            var result = await workflow.RunCurrentStepAsync(request);
-            Assert.True(result.Succeeded, step + ": " + result.Message);
-        }
+        var result = await workflow.RunCurrentStepAsync(Request("admin01", Password));
 
-        Assert.Equal(Enum.GetValues<InitializationStep>(), operations.Calls);
+        Assert.False(result.Succeeded);
+        Assert.Contains("License签名无效", result.Message);
+        Assert.Equal(InitializationStep.License, workflow.CurrentStep);
+        Assert.False(File.Exists(_paths.LicensePath));
+        Assert.Equal(
+            [InitializationStep.Environment, InitializationStep.Directories, InitializationStep.Administrator,
+                InitializationStep.MachineIdentity, InitializationStep.License],
+            operations.Calls);
         Assert.Equal(MachineId, workflow.MachineId);
         Assert.True(File.Exists(_paths.PublicKeyPath));
-        Assert.Equal(_license, File.ReadAllBytes(_paths.LicensePath));
-        Assert.Equal(
-            new ConsoleStartupConfigurator(_paths.ConsoleExecutablePath, _paths.ConsoleGuardianExecutablePath, _registry).ExpectedCommand,
-            _registry.Command);
-        Assert.StartsWith(_paths.ReportDirectory, workflow.ReportPath);
-        Assert.Contains(MachineId, File.ReadAllText(workflow.ReportPath!));
-        var database = new DatabaseInitializer(_paths.DatabasePath);
-        var admin = await new UserRepository(database).FindByUsernameAsync("admin01");
+        var admin = await new UserRepository(new DatabaseInitializer(_paths.DatabasePath)).FindByUsernameAsync("admin01");
         Assert.Equal(UserRole.Administrator, admin!.User.Role);
-        Assert.Equal(ConsoleStartupMode.Dashboard, (await new ConsolePreferencesRepository(database).GetAsync()).StartupMode);
-
-        // Complete: no step runs again, the kept values come back.
-        var again = await workflow.RunCurrentStepAsync(request);
-        Assert.True(again.Succeeded);
-        Assert.Equal((MachineId, workflow.ReportPath), (again.Value, again.ArtifactPath));
-        Assert.Equal(8, operations.Calls.Count);
     }
 
     [Fact]
@@ -103,20 +90,6 @@ public sealed class InitializationWorkflowTests : IDisposable
     }
 
     [Fact]
-    public async Task Licence_that_fails_the_check_is_refused_and_nothing_is_installed()
-    {
-        var operations = new HereOperations(CreateOperations());
-        var workflow = await WalkToAsync(operations, InitializationStep.License);
-
-        var result = await workflow.RunCurrentStepAsync(Request("admin01", Password, license: "{\"not\":\"a licence\"}"u8.ToArray()));
-
-        Assert.False(result.Succeeded);
-        Assert.Contains(InitializationStep.License, operations.Calls);
-        Assert.Equal(InitializationStep.License, workflow.CurrentStep);
-        Assert.False(File.Exists(_paths.LicensePath));
-    }
-
-    [Fact]
     public async Task Administrator_step_run_again_finds_the_administrator_this_setup_made()
     {
         var request = new AdministratorInitializationRequest("admin01", Password, ConsoleStartupMode.Focus);
@@ -135,18 +108,29 @@ public sealed class InitializationWorkflowTests : IDisposable
     }
 
     [Fact]
-    public async Task Unhealthy_install_is_reported_by_name_and_the_setup_does_not_finish()
+    public async Task Steps_after_the_licence_register_the_guard_and_report_an_unhealthy_install_by_name()
     {
-        var operations = new HereOperations(CreateOperations());
-        var workflow = await WalkToAsync(operations, InitializationStep.HealthReport);
-        _health.Snapshot = InitializationHealthSnapshot.Healthy with { ServiceRunning = false };
+        var operations = CreateOperations();
+        // The administrator step writes the marker that the report is recorded in.
+        var request = new AdministratorInitializationRequest("admin01", Password, ConsoleStartupMode.Focus);
+        Assert.True((await operations.CreateAdministratorAsync(request, default)).Succeeded);
 
-        var result = await workflow.RunCurrentStepAsync(Request("admin01", Password));
+        Assert.True((await operations.ConfigureStartupAsync(default)).Succeeded);
+        Assert.Equal(
+            new ConsoleStartupConfigurator(_paths.ConsoleExecutablePath, _paths.ConsoleGuardianExecutablePath, _registry).ExpectedCommand,
+            _registry.Command);
+
+        _health.Snapshot = InitializationHealthSnapshot.Healthy with { ServiceRunning = false };
+        var result = await operations.RunHealthCheckAsync(default);
 
         Assert.False(result.Succeeded);
         Assert.Contains("Monitor.Service", result.Message);
-        Assert.False(workflow.IsComplete);
-        Assert.Single(Directory.GetFiles(_paths.ReportDirectory));
+        var reportPath = Assert.Single(Directory.GetFiles(_paths.ReportDirectory));
+        using var report = JsonDocument.Parse(File.ReadAllText(reportPath));
+        Assert.Equal(MachineId, report.RootElement.GetProperty("MachineId").GetString());
+        var marker = JsonSerializer.Deserialize<InitializationMarker>(File.ReadAllText(_paths.MarkerPath))!;
+        Assert.Equal(reportPath, marker.ReportPath);
+        Assert.Equal(report.RootElement.GetProperty("GeneratedAt").GetDateTimeOffset(), marker.CompletedAt);
     }
 
     [Fact]
@@ -176,15 +160,10 @@ public sealed class InitializationWorkflowTests : IDisposable
         // Pooled connections keep the database file open, which would stop the folder's removal.
         SqliteConnection.ClearAllPools();
         Directory.Delete(_root, recursive: true);
-        _key.Dispose();
     }
 
-    private InitializationRequest Request(
-        string username,
-        string password,
-        ConsoleStartupMode mode = ConsoleStartupMode.Focus,
-        byte[]? license = null) =>
-        new(username, password, mode, license ?? _license);
+    private InitializationRequest Request(string username, string password) =>
+        new(username, password, ConsoleStartupMode.Focus, _untrustedLicense);
 
     private async Task<InitializationWorkflow> WalkToAsync(HereOperations operations, InitializationStep step)
     {

@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Monitor.Application.Devices;
@@ -42,7 +43,6 @@ public partial class MainWindow : Window
     private readonly ConsoleSoundState _sound = new(initiallyMuted: false);
     private readonly DeviceManagementState _deviceState = new([]);
     private readonly HistoryState _historyState = new();
-    private IReadOnlyList<UserRecord> _userList = [];
     private ConsoleAuthenticationResult? _user;
     private bool _diagnosticSize;
     private bool _refreshing;
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         _dashboard = new DashboardState([], Now);
         _alarmCenter = new AlarmCenterState([], Now);
         _refreshTimer = new DispatcherTimer { Interval = refreshInterval ?? TimeSpan.FromSeconds(5) };
-        _refreshTimer.Tick += async (_, _) => await RefreshAsync();
+        _refreshTimer.Tick += async (_, _) => await RunAsync(RefreshAsync);
         _durationTimer.Tick += (_, _) =>
         {
             _alarmCenter.RefreshDurations(Now);
@@ -127,6 +127,19 @@ public partial class MainWindow : Window
         try
         {
             await action();
+        }
+        catch (UnauthorizedAccessException ex)
+        {
+            // The service refused the session (it restarted, or the user was disabled) and the
+            // client dropped the token: polling stops and sign-in starts again, as at start.
+            // ShowSignInAsync sends no token, so it cannot come back here.
+            _refreshTimer.Stop();
+            _durationTimer.Stop();
+            _user = null;
+            UserText.Text = string.Empty;
+            MainTabs.Visibility = Visibility.Collapsed;
+            ShowStatus(ex.Message, error: true);
+            await RunAsync(ShowSignInAsync);
         }
         catch (Exception ex)
         {
@@ -228,8 +241,16 @@ public partial class MainWindow : Window
             {
                 _soundPlayer.Play();
             }
+
+            // The selection outlives the refresh by device number; ShowDashboard has already
+            // closed the details if its device is gone.
+            if (_dashboard.SelectedDevice is { } selected)
+            {
+                await ShowDetailsAsync(selected);
+            }
         }
-        catch (Exception ex)
+        // A refused session goes on to RunAsync, which returns to sign-in.
+        catch (Exception ex) when (ex is not UnauthorizedAccessException)
         {
             ShowStatus($"刷新失败：{ex.Message}", error: true);
         }
@@ -306,6 +327,15 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             });
+            if (device.IsBlinking)
+            {
+                circle.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0.3, TimeSpan.FromMilliseconds(600))
+                {
+                    AutoReverse = true,
+                    RepeatBehavior = RepeatBehavior.Forever
+                });
+            }
+
             circle.MouseLeftButtonUp += async (_, _) => await RunAsync(() => ShowDetailsAsync(device));
             DevicePanel.Children.Add(circle);
         }
@@ -331,20 +361,22 @@ public partial class MainWindow : Window
             return;
         }
 
-        DetailsText.Text = string.Join(
-            "\n",
+        DetailsText.Text = string.Join("\n", new[]
+        {
             $"设备 {remote.DeviceNumber}",
             remote.Location,
             remote.ProductionStateLabel,
             $"报警时间 {remote.AlarmOccurredAtLabel}",
             $"当前报警 {device.CurrentAlarm ?? "--"}",
+            device.RecentEvent is { } recent ? $"最近事件 {recent}" : null,
             remote.RedSignalLabel,
             remote.YellowSignalLabel,
             remote.GreenSignalLabel,
             $"{remote.IoStatusLabel} {device.IoEndpoint}",
             $"最近采集 {device.LastSampleLabel}",
             remote.KvmStatusLabel,
-            $"KVM 最近在线 {remote.LastKvmOnlineAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? "--"}");
+            $"KVM 最近在线 {remote.LastKvmOnlineAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? "--"}"
+        }.Where(line => line is not null));
         KvmLink.NavigateUri = remote.KvmUri;
         KvmLinkText.Text = $"打开 KVM {remote.KvmUri}";
         DetailsPanel.Visibility = Visibility.Visible;
@@ -560,21 +592,20 @@ public partial class MainWindow : Window
 
     private async Task LoadUsersAsync()
     {
-        _userList = await _users.ListUsersAsync(default);
-        UserGrid.ItemsSource = _userList.Select(user => new
-        {
+        UserGrid.ItemsSource = (await _users.ListUsersAsync(default)).Select(user => new UserRow(
+            user,
             user.Username,
-            Role = user.Role == UserRole.Administrator ? "管理员" : "操作员",
-            Status = user.Enabled ? "已启用" : "已停用",
-            Created = user.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
-        }).ToArray();
+            user.Role == UserRole.Administrator ? "管理员" : "操作员",
+            user.Enabled ? "已启用" : "已停用",
+            user.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))).ToArray();
     }
 
     /// <summary>
-    /// The grid shows display rows in the order of the list, so the row index finds the user.
+    /// The row carries its user: a grid sorted by a column header no longer matches the list's
+    /// order, so an index would reach another user.
     /// </summary>
-    private UserRecord SelectedUser() => UserGrid.SelectedIndex >= 0
-        ? _userList[UserGrid.SelectedIndex]
+    private UserRecord SelectedUser() => UserGrid.SelectedItem is UserRow row
+        ? row.User
         : throw new InvalidOperationException("请先选择用户。");
 
     private async void CreateOperator_Click(object sender, RoutedEventArgs e) => await RunAsync(async () =>
@@ -600,4 +631,6 @@ public partial class MainWindow : Window
         ResetPasswordBox.Clear();
         ShowStatus($"{user.Username} 的密码已重置。");
     });
+
+    private sealed record UserRow(UserRecord User, string Username, string Role, string Status, string Created);
 }

@@ -16,7 +16,7 @@ namespace Monitor.Console;
 /// <summary>
 /// Every console client over the service's command pipe: one RuntimeRpcCommands command per call,
 /// the reply mapped to the console's types. A refused command throws InvalidOperationException
-/// with the service's message.
+/// with the service's message; a refused session throws UnauthorizedAccessException instead.
 /// </summary>
 public sealed class RuntimeConsoleClient :
     IConsoleAuthenticationService,
@@ -218,6 +218,14 @@ public sealed class RuntimeConsoleClient :
         var response = await _transport.SendAsync(request, cancellationToken).ConfigureAwait(false);
         if (!response.Success)
         {
+            // The service no longer knows the session (it restarted, or the user was disabled): the
+            // token is dropped, and the distinct exception lets the window return to sign-in.
+            if (response.ErrorCode == "invalid_session")
+            {
+                _sessionToken = null;
+                throw new UnauthorizedAccessException(FailureMessage(response));
+            }
+
             throw new InvalidOperationException(FailureMessage(response));
         }
 
@@ -249,8 +257,7 @@ public sealed class RuntimeConsoleClient :
         device.IoEndpoint,
         device.KvmEndpoint,
         device.CurrentAlarm is { } alarm ? AlarmLabel(ToAlarmItem(alarm)) : null,
-        // The snapshot carries no event history, so there is no recent event to show.
-        RecentEvent: null);
+        device.RecentEvent);
 
     private static string AlarmLabel(AlarmCenterItem alarm) => $"{alarm.StatusLabel} {alarm.OccurredAtLabel}";
 

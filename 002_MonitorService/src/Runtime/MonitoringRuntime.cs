@@ -14,7 +14,7 @@ namespace Monitor.Service.Runtime;
 /// <summary>
 /// Turns the live devices' IO samples into production states and alarms. Every change is stored
 /// and published as "DeviceStateChanged" (a RuntimeDeviceSnapshot) or "AlarmChanged" (a
-/// RuntimeAlarmSnapshot).
+/// RuntimeAlarmSnapshot); IO and KVM communication changes are stored too.
 /// </summary>
 public sealed class MonitoringRuntime : IMonitoringRuntime
 {
@@ -113,6 +113,14 @@ public sealed class MonitoringRuntime : IMonitoringRuntime
                     await ApplyAsync(live, live.Engine.Evaluate(default, false), alarms, now, cancellationToken);
                 }
 
+                // Noted after the state, so a module lost in this refresh is the recent event.
+                live.IoLink = await RecordLinkAsync(live, DeviceCommunicationChange.IoEventType, live.IoLink,
+                    session?.CommunicationStatus is CommunicationStatus.Online or CommunicationStatus.Offline ? session.CommunicationStatus.ToString() : null,
+                    now, cancellationToken);
+                live.KvmLink = await RecordLinkAsync(live, DeviceCommunicationChange.KvmEventType, live.KvmLink,
+                    kvm?.Status is KvmHealthStatus.Online or KvmHealthStatus.Offline ? kvm.Status.ToString() : null,
+                    now, cancellationToken);
+
                 // The times move on with every poll and probe; only a change in what the device
                 // shows is an event.
                 var snapshot = ToSnapshot(live, alarms);
@@ -197,11 +205,43 @@ public sealed class MonitoringRuntime : IMonitoringRuntime
             new DeviceStateTransition(code, Location(live.Definition), oldState, result.ProductionState, now, live.Voltage),
             alarm,
             cancellationToken);
+        live.RecentEvent = RecentEvent("ProductionStateChanged", oldState.ToString(), result.ProductionState.ToString(), now);
         if (alarm is not null)
         {
             _events.Publish(AlarmChangedEvent, ToSnapshot(alarm));
         }
     }
+
+    /// <summary>
+    /// Returns the last Online or Offline status seen. Unknown, Starting and Degraded are no such
+    /// status, and the first one seen is no change; a move from one to the other is stored.
+    /// </summary>
+    private async Task<string?> RecordLinkAsync(
+        LiveDevice live,
+        string eventType,
+        string? last,
+        string? current,
+        DateTimeOffset now,
+        CancellationToken cancellationToken)
+    {
+        if (current is null)
+        {
+            return last;
+        }
+
+        if (last is not null && last != current)
+        {
+            await _store.PersistCommunicationChangeAsync(
+                new DeviceCommunicationChange(live.Definition.DeviceCode, Location(live.Definition), eventType, last, current, now),
+                cancellationToken);
+            live.RecentEvent = RecentEvent(eventType, last, current, now);
+        }
+
+        return current;
+    }
+
+    private static string RecentEvent(string eventType, string oldValue, string newValue, DateTimeOffset occurredAt) =>
+        $"{occurredAt.ToLocalTime():yyyy-MM-dd HH:mm:ss} {eventType} {oldValue} → {newValue}";
 
     /// <summary>
     /// The module reads three AI values; a lamp wired to another channel reads 0 mV.
@@ -244,7 +284,8 @@ public sealed class MonitoringRuntime : IMonitoringRuntime
             kvm?.Status ?? KvmHealthStatus.Starting,
             kvm?.Target.Endpoint.ToString() ?? definition.KvmIp,
             kvm?.Status == KvmHealthStatus.Online ? kvm.LastCheckedAt : live.LastKvmOnlineAt,
-            alarm is null ? null : ToSnapshot(alarm));
+            alarm is null ? null : ToSnapshot(alarm),
+            live.RecentEvent);
     }
 
     /// <summary>
@@ -276,5 +317,11 @@ public sealed class MonitoringRuntime : IMonitoringRuntime
         public DateTimeOffset? LastKvmOnlineAt { get; set; }
 
         public RuntimeDeviceSnapshot? Published { get; set; }
+
+        public string? IoLink { get; set; }
+
+        public string? KvmLink { get; set; }
+
+        public string? RecentEvent { get; set; }
     }
 }

@@ -12,6 +12,10 @@ public interface IAlarmEventStore
         AlarmRecord? alarm,
         CancellationToken cancellationToken = default);
 
+    Task PersistCommunicationChangeAsync(
+        DeviceCommunicationChange change,
+        CancellationToken cancellationToken = default);
+
     Task PersistAlarmHandlingAsync(
         AlarmRecord alarm,
         CancellationToken cancellationToken = default);

@@ -46,7 +46,8 @@ public sealed record RuntimeDeviceSnapshot(
     KvmHealthStatus KvmStatus,
     string KvmEndpoint,
     DateTimeOffset? LastKvmOnlineAt,
-    RuntimeAlarmSnapshot? CurrentAlarm);
+    RuntimeAlarmSnapshot? CurrentAlarm,
+    string? RecentEvent);
 
 public sealed record RuntimeSnapshot(
     DateTimeOffset GeneratedAt,

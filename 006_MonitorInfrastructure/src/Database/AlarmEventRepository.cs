@@ -59,6 +59,19 @@ public sealed class AlarmEventRepository : IAlarmEventStore
         }, cancellationToken);
     }
 
+    public Task PersistCommunicationChangeAsync(
+        DeviceCommunicationChange change,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(change);
+        return _database.ExecuteInTransactionAsync(async (connection, transaction, token) =>
+            await InsertEventAsync(connection, transaction,
+                await GetDeviceIdAsync(connection, transaction, change.DeviceCode, token),
+                change.DeviceCode, change.LocationSnapshot, change.EventType,
+                change.OldValue, change.NewValue, null, change.OccurredAt, null, token),
+            cancellationToken);
+    }
+
     public Task PersistAlarmHandlingAsync(
         AlarmRecord alarm,
         CancellationToken cancellationToken = default)

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
+using Monitor.Application.Alarms;
 using Monitor.Application.History;
 
 namespace Monitor.Infrastructure.Database;
@@ -15,11 +16,12 @@ public sealed class HistoryRepository(DatabaseInitializer database) : IHistorySt
     private const string AlarmEventType = "Alarm";
 
     /// <summary>
-    /// The event types the runtime writes are both part of a fault's story; any other type is a
-    /// system event.
+    /// State changes and alarm handling are part of a fault's story, IO and KVM moves between
+    /// Online and Offline are communication; any other type is a system event.
     /// </summary>
     private const string EventCategorySql =
-        "CASE WHEN EventType IN ('ProductionStateChanged', 'AlarmHandlingStarted') THEN 'Fault' ELSE 'System' END";
+        "CASE WHEN EventType IN ('ProductionStateChanged', 'AlarmHandlingStarted') THEN 'Fault' "
+        + $"WHEN EventType IN ('{DeviceCommunicationChange.IoEventType}', '{DeviceCommunicationChange.KvmEventType}') THEN 'Communication' ELSE 'System' END";
 
     /// <summary>
     /// A null parameter means no filter. Device codes and event types match without regard to

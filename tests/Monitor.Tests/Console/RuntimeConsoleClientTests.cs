@@ -16,7 +16,7 @@ namespace Monitor.Tests.Console;
 
 /// <summary>
 /// The console's client over a real pipe to the service's command server and dispatcher, with the
-/// monitoring part joined as the service joins it and a valid test licence.
+/// monitoring part joined as the service joins it; monitoring starts behind the licence check.
 /// </summary>
 public sealed class RuntimeConsoleClientTests : IAsyncLifetime
 {
@@ -70,11 +70,12 @@ public sealed class RuntimeConsoleClientTests : IAsyncLifetime
         Assert.Equal((ShellUserRole.Admin, "admin", "1"), (admin.Role, admin.DisplayName, admin.SubjectId));
 
         // The anonymous-only commands still work once signed in: they go without the token.
-        Assert.Equal(ConsoleLicenseState.Valid, (await _client.GetLicenseStatusAsync(default)).State);
+        Assert.Equal(ConsoleLicenseState.Invalid, (await _client.GetLicenseStatusAsync(default)).State);
         Assert.Equal(ConsoleStartupMode.Focus, (await _client.GetConsolePreferencesAsync(default)).StartupMode);
 
         var created = await _client.CreateAsync(RuntimeRig.Device("D1", "127.0.0.93", "127.0.0.94"), default);
         Assert.Equal(created.Id, Assert.Single(await _client.ListAsync(default)).Id);
+        await _rig.MonitorAsync(created.Configuration);
         var tile = Assert.Single(await _client.GetDashboardDevicesAsync(default));
         Assert.Equal(("D1", "S1 / W1 / L1"), (tile.DeviceNumber, tile.LocationLabel));
         Assert.Equal("127.0.0.94", (await _client.GetRemoteDeviceAsync("d1", default))!.KvmUri.Host);
@@ -88,7 +89,7 @@ public sealed class RuntimeConsoleClientTests : IAsyncLifetime
     {
         await using var io = RuntimeRig.StartIo("127.0.0.91", 5000, 0, 0);
         var admin = await _client.AuthenticateAsync("admin", AdminPassword, default);
-        await _client.CreateAsync(RuntimeRig.Device("D1", "127.0.0.91", "127.0.0.92"), default);
+        await _rig.MonitorAsync((await _client.CreateAsync(RuntimeRig.Device("D1", "127.0.0.91", "127.0.0.92"), default)).Configuration);
         await _rig.UntilDeviceAsync("D1", device => device.CurrentAlarm is not null);
 
         var alarm = Assert.Single(await _client.GetActiveAlarmsAsync(default));
@@ -112,6 +113,18 @@ public sealed class RuntimeConsoleClientTests : IAsyncLifetime
         // A failed sign-in ends the operator's session on this console too.
         await _client.AuthenticateAsync("op1", "Wrong-Password-1", default);
         refused = await Assert.ThrowsAsync<InvalidOperationException>(() => _client.GetActiveAlarmsAsync(default).AsTask());
+        Assert.Equal("The RPC command requires an authenticated user.", refused.Message);
+    }
+
+    [Fact]
+    public async Task A_session_the_service_no_longer_knows_is_dropped()
+    {
+        await _client.AuthenticateAsync("admin", AdminPassword, default);
+        _sessions.RevokeUserSessions("1");
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _client.GetActiveAlarmsAsync(default).AsTask());
+        // The token is gone, so the next call goes as no one.
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => _client.GetActiveAlarmsAsync(default).AsTask());
         Assert.Equal("The RPC command requires an authenticated user.", refused.Message);
     }
 

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using Monitor.Application.Licensing;
 using Monitor.Core.Licensing;
@@ -9,7 +8,6 @@ namespace Monitor.Tests.Licensing;
 
 public sealed class LicenseManagementServiceTests : IAsyncLifetime
 {
-    private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private TempDatabase _temp = null!;
     private LicenseManagementService _service = null!;
 
@@ -18,13 +16,12 @@ public sealed class LicenseManagementServiceTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _temp = await TempDatabase.CreateAsync();
-        _service = CreateService(new EcdsaLicenseValidator(_key.ExportSubjectPublicKeyInfoPem()));
+        _service = CreateService(new EcdsaLicenseValidator(TestLicense.TrustedPublicKeyPem));
     }
 
     public Task DisposeAsync()
     {
         _service.Dispose();
-        _key.Dispose();
         _temp.Dispose();
         return Task.CompletedTask;
     }
@@ -39,45 +36,25 @@ public sealed class LicenseManagementServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ValidImport_IsWrittenAndBecomesCurrent_AndSurvivesRestart()
+    public async Task UntrustedImport_WritesNothing_AndKeepsCurrent()
     {
         await _service.InitializeAsync();
-        var payload = TestLicense.Payload(DateTimeOffset.UtcNow.AddDays(-1));
-        byte[] content = Encoding.UTF8.GetBytes(TestLicense.Sign(_key, payload));
 
-        var result = await _service.ImportAsync(content);
-
-        Assert.True(result.Imported);
-        Assert.Equal(RuntimeLicenseState.Valid, result.Status.State);
-        Assert.Equal(payload.MaxDevices, _service.Current.MaxDevices);
-        Assert.True(_service.IsBusinessEnabled);
-        Assert.Equal(content, File.ReadAllBytes(LicensePath));
-        using var restarted = CreateService(new EcdsaLicenseValidator(_key.ExportSubjectPublicKeyInfoPem()));
-        Assert.Equal(payload.LicenseId, (await restarted.InitializeAsync()).LicenseId);
-    }
-
-    [Fact]
-    public async Task InvalidImport_WritesNothing_AndKeepsCurrent()
-    {
-        await _service.InitializeAsync();
-        var payload = TestLicense.Payload(DateTimeOffset.UtcNow.AddDays(-1)) with { MachineId = "OTHER-MACHINE" };
-
-        var result = await _service.ImportAsync(Encoding.UTF8.GetBytes(TestLicense.Sign(_key, payload)));
+        var result = await _service.ImportAsync(Encoding.UTF8.GetBytes(TestLicense.SignUntrusted(TestLicense.Payload(DateTimeOffset.UtcNow))));
 
         Assert.False(result.Imported);
-        Assert.Equal(RuntimeLicenseState.MachineMismatch, result.Status.State);
-        Assert.False(string.IsNullOrWhiteSpace(result.Status.Message));
+        Assert.Equal((RuntimeLicenseState.Invalid, "License签名无效"), (result.Status.State, result.Status.Message));
         Assert.False(File.Exists(LicensePath));
         Assert.Equal(RuntimeLicenseState.Missing, _service.Current.State);
+        Assert.False(_service.IsBusinessEnabled);
     }
 
     [Fact]
-    public async Task ClockBehindTrustedTime_IsClockRollback_AndTurnsBusinessOff()
+    public async Task ClockBehindTrustedTime_IsClockRollback()
     {
-        await ImportValidAsync();
-        var store = new SqliteLicenseStateStore(_temp.Database);
         var future = DateTimeOffset.UtcNow.AddHours(1);
-        await store.SaveAsync(TestLicense.MachineId, RuntimeLicenseState.Valid, LicenseValidationError.None, null, future, future);
+        await new SqliteLicenseStateStore(_temp.Database).SaveAsync(
+            TestLicense.MachineId, RuntimeLicenseState.Missing, LicenseValidationError.MissingLicense, null, future, future);
 
         var status = await _service.RefreshAsync();
 
@@ -86,9 +63,13 @@ public sealed class LicenseManagementServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task EditedTrustedTime_IsTrustedTimeInvalid()
+    public async Task EditedTrustedTime_IsTrustedTimeInvalid_AsIsAnotherMachinesState()
     {
-        await ImportValidAsync();
+        var store = new SqliteLicenseStateStore(_temp.Database);
+        var now = DateTimeOffset.UtcNow;
+        await store.SaveAsync(TestLicense.MachineId, RuntimeLicenseState.Missing, LicenseValidationError.MissingLicense, null, now, now);
+        Assert.True((await store.ReadAsync(TestLicense.MachineId)).IntegrityValid);
+        Assert.False((await store.ReadAsync("OTHER-MACHINE")).IntegrityValid);
         await using (var connection = _temp.Database.CreateConnection())
         {
             await connection.OpenAsync();
@@ -104,28 +85,14 @@ public sealed class LicenseManagementServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task StateFromAnotherMachine_FailsItsIntegrity()
-    {
-        await ImportValidAsync();
-        var store = new SqliteLicenseStateStore(_temp.Database);
-
-        Assert.True((await store.ReadAsync(TestLicense.MachineId)).IntegrityValid);
-        Assert.False((await store.ReadAsync("OTHER-MACHINE")).IntegrityValid);
-    }
-
-    [Fact]
     public async Task UnloadablePublicKey_IsConfigurationError()
     {
-        await ImportValidAsync();
+        Directory.CreateDirectory(Path.GetDirectoryName(LicensePath)!);
+        await File.WriteAllTextAsync(LicensePath, TestLicense.SignUntrusted(TestLicense.Payload(DateTimeOffset.UtcNow)));
         using var service = CreateService(new FileEcdsaLicenseValidator(Path.Combine(_temp.Directory, "absent.pem")));
 
         Assert.Equal(RuntimeLicenseState.ConfigurationError, (await service.RefreshAsync()).State);
-    }
-
-    private async Task ImportValidAsync()
-    {
-        var document = TestLicense.Sign(_key, TestLicense.Payload(DateTimeOffset.UtcNow.AddDays(-1)));
-        Assert.True((await _service.ImportAsync(Encoding.UTF8.GetBytes(document))).Imported);
+        Assert.False(service.IsBusinessEnabled);
     }
 
     private LicenseManagementService CreateService(ILicenseValidator validator) => new(

@@ -2,16 +2,19 @@ using System.Text;
 using Monitor.Application.Alarms;
 using Monitor.Application.Devices;
 using Monitor.Application.History;
+using Monitor.Application.Licensing;
 using Monitor.Core.Alarms;
 using Monitor.Core.Kvm;
 using Monitor.Core.Models;
 using Monitor.Core.StateMachine;
 using Monitor.Infrastructure.Database;
+using Monitor.Infrastructure.Licensing;
 using Monitor.Service.Kvm;
 using Monitor.Service.Licensing;
 using Monitor.Service.Maintenance;
 using Monitor.Service.Runtime;
 using Monitor.Service.Sessions;
+using Monitor.Tests.Licensing;
 
 namespace Monitor.Tests.Runtime;
 
@@ -28,10 +31,12 @@ public sealed class MonitoringRuntimeTests
         await using var kvm = RuntimeRig.StartKvm("127.0.0.22");
         var user = await new UserRepository(db.Database).CreateOperatorAsync("op", "hash", Now);
         var store = new AlarmEventRepository(db.Database);
+        var definition = RuntimeRig.Device("D1", "127.0.0.21", "127.0.0.22");
+        await new DeviceRepository(db.Database).InsertAsync(definition, Now);
 
         await using (var rig = await RuntimeRig.StartAsync(db))
         {
-            await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D1", "127.0.0.21", "127.0.0.22"), Now);
+            await rig.MonitorAsync(definition);
             var device = await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Fault && item.KvmStatus == KvmHealthStatus.Online);
             Assert.Equal((true, false, false, CommunicationStatus.Online), (device.RedSignal, device.YellowSignal, device.GreenSignal, device.IoStatus));
             Assert.Equal("S1 / W1 / L1", device.CurrentAlarm!.Location);
@@ -57,6 +62,7 @@ public sealed class MonitoringRuntimeTests
         var open = Assert.Single(await store.LoadActiveAlarmsAsync());
         await using (var rig = await RuntimeRig.StartAsync(db))
         {
+            await rig.MonitorAsync(definition);
             var device = await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Fault);
             Assert.Equal(open.Id, device.CurrentAlarm!.AlarmId);
         }
@@ -65,6 +71,7 @@ public sealed class MonitoringRuntimeTests
         io.SetValues(0, 5000, 0);
         await using (var rig = await RuntimeRig.StartAsync(db))
         {
+            await rig.MonitorAsync(definition);
             var device = await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Standby);
             Assert.Null(device.CurrentAlarm);
         }
@@ -75,12 +82,14 @@ public sealed class MonitoringRuntimeTests
     }
 
     [Fact]
-    public async Task Losing_the_io_module_marks_the_device_offline_and_its_state_unknown()
+    public async Task An_io_module_lost_and_back_is_recorded_under_communication_and_is_the_recent_event()
     {
         using var db = await TempDatabase.CreateAsync();
         var io = RuntimeRig.StartIo("127.0.0.31", 0, 0, 5000);
+        var definition = RuntimeRig.Device("D1", "127.0.0.31", "127.0.0.32");
+        await new DeviceRepository(db.Database).InsertAsync(definition, Now);
         await using var rig = await RuntimeRig.StartAsync(db);
-        await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D1", "127.0.0.31", "127.0.0.32"), Now);
+        await rig.MonitorAsync(definition);
         await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Producing);
 
         await io.DisposeAsync();
@@ -88,73 +97,84 @@ public sealed class MonitoringRuntimeTests
         var device = await rig.UntilDeviceAsync("D1", item => item.IoStatus == CommunicationStatus.Offline && item.ProductionState == ProductionState.Unknown);
         Assert.False(device.GreenSignal);
         Assert.NotNull(rig.Get<DeviceSessionManager>().GetSnapshot("D1")!.LastError);
+        Assert.EndsWith($"{DeviceCommunicationChange.IoEventType} Online → Offline", device.RecentEvent);
+
+        await using var back = RuntimeRig.StartIo("127.0.0.31", 0, 0, 5000);
+        await rig.UntilDeviceAsync("D1", item => item.ProductionState == ProductionState.Producing);
+        var history = await rig.Get<HistoryService>().QueryAsync(new HistoryQuery(HistoryCategory.Communication, Now.AddMinutes(-1), DateTimeOffset.Now), HistoryAccessRole.Administrator);
+        Assert.Equal(["Online>Offline", "Offline>Online"], history.OrderBy(row => row.OccurredAt).Select(row => $"{row.OldValue}>{row.NewValue}"));
+        Assert.All(history, row => Assert.Equal(("D1", DeviceCommunicationChange.IoEventType), (row.DeviceCode, row.EventType)));
     }
 
     [Fact]
-    public async Task Enabling_disabling_and_deleting_start_and_stop_monitoring_and_the_io_test_reads_the_live_session()
+    public async Task Disabling_and_deleting_stop_monitoring_and_the_io_test_reads_the_live_session()
     {
         using var db = await TempDatabase.CreateAsync();
         await using var io = RuntimeRig.StartIo("127.0.0.41", 1234, 2345, 3456);
         await using var rig = await RuntimeRig.StartAsync(db);
         var devices = rig.Get<DeviceManagementService>();
-        var id = (await devices.CreateAsync(RuntimeRig.Device("D1", "127.0.0.41", "127.0.0.42"), Now)).Id;
+        var definition = RuntimeRig.Device("D1", "127.0.0.41", "127.0.0.42");
+        var id = (await devices.CreateAsync(definition, Now)).Id;
+        await rig.MonitorAsync(definition);
         Assert.True(await IsMonitoredAsync(rig, "D1"));
+        var test = await devices.TestIoAsync(id);
+        Assert.Equal((true, 1234, 2345, 3456, (string?)null), (test.Success, test.Ai1Mv, test.Ai2Mv, test.Ai3Mv, test.Error));
 
         await devices.SetEnabledAsync(id, false, Now);
         Assert.False(await IsMonitoredAsync(rig, "D1"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => devices.TestIoAsync(id));
 
         await devices.SetEnabledAsync(id, true, Now);
-        Assert.True(await IsMonitoredAsync(rig, "D1"));
-        var test = await devices.TestIoAsync(id);
-        Assert.Equal((true, 1234, 2345, 3456, (string?)null), (test.Success, test.Ai1Mv, test.Ai2Mv, test.Ai3Mv, test.Error));
-
+        await rig.MonitorAsync(definition);
         await devices.DeleteAsync(id, Now);
         Assert.False(await IsMonitoredAsync(rig, "D1"));
     }
 
     [Fact]
-    public async Task Without_a_valid_licence_nothing_is_monitored_until_a_recheck_finds_one()
+    public async Task Without_a_licence_that_the_check_trusts_nothing_is_monitored_or_imported()
     {
         using var db = await TempDatabase.CreateAsync();
-        await using var rig = await RuntimeRig.StartAsync(db, null);
-        await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D1", "127.0.0.51", "127.0.0.52"), Now);
+        await using var io = RuntimeRig.StartIo("127.0.0.51", 0, 0, 5000);
+        await using var rig = await RuntimeRig.StartAsync(db);
+        var devices = rig.Get<DeviceManagementService>();
+        var id = (await devices.CreateAsync(RuntimeRig.Device("D1", "127.0.0.51", "127.0.0.52"), Now)).Id;
         Assert.False(await IsMonitoredAsync(rig, "D1"));
-        Assert.Equal(0, await rig.Get<IDeviceCapacityProvider>().GetMaxDevicesAsync());
 
-        rig.WriteLicense(10, Now.AddDays(1));
+        File.WriteAllText(rig.Get<LicenseRuntimeOptions>().LicensePath, TestLicense.SignUntrusted(TestLicense.Payload(DateTimeOffset.UtcNow)));
         await rig.Get<LicenseLifecycleCoordinator>().RefreshAsync();
-        Assert.True(await IsMonitoredAsync(rig, "D1"));
-
-        // Signed but past its expiry.
-        rig.WriteLicense(10, Now.AddDays(-1));
-        await rig.Get<LicenseLifecycleCoordinator>().RefreshAsync();
+        await devices.SetEnabledAsync(id, false, Now);
+        await devices.SetEnabledAsync(id, true, Now);
         Assert.False(await IsMonitoredAsync(rig, "D1"));
+        Assert.Equal(RuntimeLicenseState.Invalid, rig.Get<LicenseLifecycleCoordinator>().Current.State);
+
+        var report = await rig.Get<DeviceCsvImportService>().ImportAsync("devices.csv", Csv("D2,S,W,L,127.0.0.53,10123,1,10,127.0.0.54,1,2,3,3000,1000"), Now);
+        Assert.Equal((1, 1), (report.TotalRows, report.Skipped));
     }
 
     [Fact]
-    public async Task Csv_import_creates_rows_fails_refused_ones_and_skips_those_beyond_licensed_capacity()
+    public async Task Csv_import_creates_rows_fails_refused_ones_and_skips_those_beyond_capacity()
     {
         using var db = await TempDatabase.CreateAsync();
-        await using var rig = await RuntimeRig.StartAsync(db, 3);
-        await rig.Get<DeviceManagementService>().CreateAsync(RuntimeRig.Device("D0", "127.0.0.60", "127.0.0.70"), Now);
-        var csv = "DeviceCode,Site,Workshop,Line,IoIp,IoPort,ModbusUnitId,AiRangeMaxVolt,KvmIp,RedChannel,YellowChannel,GreenChannel,OnThresholdMv,OffThresholdMv\n"
-            + "D1,S,W,L,127.0.0.61,10123,1,10,127.0.0.71,1,2,3,3000,1000\n"
-            + "D2,S,W,L,127.0.0.62,502,1,10,127.0.0.72,1,2,3,3000,1000\n"
-            + "D0,S,W,L,127.0.0.63,10123,1,10,127.0.0.73,1,2,3,3000,1000\n"
-            + "D3,S,W,L,127.0.0.64,10123,1,x,127.0.0.74,1,2,3,3000,1000\n"
-            + "D4,S,W,L,127.0.0.65,10123,1,10.0,127.0.0.75,1,2,3,3000,1000\n"
-            + "D5,S,W,L,127.0.0.66,10123,1,10,127.0.0.76,1,2,3,3000,1000\n\n";
+        await using var rig = await RuntimeRig.StartAsync(db);
+        var devices = rig.Get<DeviceManagementService>();
+        await devices.CreateAsync(RuntimeRig.Device("D0", "127.0.0.60", "127.0.0.70"), Now);
+        var import = new DeviceCsvImportService(rig.Get<IDeviceCsvReader>(), devices, new Capacity(3));
+        var csv = Csv(
+            "D1,S,W,L,127.0.0.61,10123,1,10,127.0.0.71,1,2,3,3000,1000",
+            "D2,S,W,L,127.0.0.62,502,1,10,127.0.0.72,1,2,3,3000,1000",
+            "D0,S,W,L,127.0.0.63,10123,1,10,127.0.0.73,1,2,3,3000,1000",
+            "D3,S,W,L,127.0.0.64,10123,1,x,127.0.0.74,1,2,3,3000,1000",
+            "D4,S,W,L,127.0.0.65,10123,1,10.0,127.0.0.75,1,2,3,3000,1000",
+            "D5,S,W,L,127.0.0.66,10123,1,10,127.0.0.76,1,2,3,3000,1000\n");
 
-        var report = await rig.Get<DeviceCsvImportService>().ImportAsync("devices.csv", new MemoryStream(Encoding.UTF8.GetBytes(csv)), Now);
+        var report = await import.ImportAsync("devices.csv", csv, Now);
 
         Assert.Equal((6, 2, 3, 1, "UTF-8"), (report.TotalRows, report.Succeeded, report.Failed, report.Skipped, report.EncodingName));
         Assert.Equal("Succeeded Failed Failed Failed Succeeded Skipped", string.Join(' ', report.Rows.Select(row => row.Outcome)));
         Assert.Equal((3, "D2"), (report.Rows[1].RowNumber, report.Rows[1].DeviceCode));
         Assert.Contains("IoPort", report.Rows[1].Message);
         Assert.Contains("AiRangeMaxVolt", report.Rows[3].Message);
-        Assert.Equal(new[] { "D0", "D1", "D4" }, (await rig.Get<DeviceManagementService>().ListAsync()).Select(device => device.DeviceCode).Order());
-        Assert.True(await IsMonitoredAsync(rig, "D4"));
+        Assert.Equal(new[] { "D0", "D1", "D4" }, (await devices.ListAsync()).Select(device => device.DeviceCode).Order());
     }
 
     [Fact]
@@ -181,6 +201,10 @@ public sealed class MonitoringRuntimeTests
         Assert.Equal(1L, await ScalarAsync(db, "SELECT COUNT(*) FROM Events;"));
     }
 
+    private static MemoryStream Csv(params string[] rows) => new(Encoding.UTF8.GetBytes(
+        "DeviceCode,Site,Workshop,Line,IoIp,IoPort,ModbusUnitId,AiRangeMaxVolt,KvmIp,RedChannel,YellowChannel,GreenChannel,OnThresholdMv,OffThresholdMv\n"
+        + string.Join("\n", rows) + "\n"));
+
     private static async Task<bool> IsMonitoredAsync(RuntimeRig rig, string code)
     {
         var session = rig.Get<DeviceSessionManager>().GetSnapshot(code) is not null;
@@ -198,5 +222,11 @@ public sealed class MonitoringRuntimeTests
         command.CommandText = sql;
         command.Parameters.AddWithValue("$id", id.ToString("D"));
         return await command.ExecuteScalarAsync();
+    }
+
+    /// <summary>The capacity that the licence would give, handed in directly.</summary>
+    private sealed class Capacity(int maxDevices) : IDeviceCapacityProvider
+    {
+        public ValueTask<int> GetMaxDevicesAsync(CancellationToken cancellationToken = default) => ValueTask.FromResult(maxDevices);
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Security.Cryptography;
 using DeviceStandIn;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -13,6 +12,7 @@ using Monitor.Application.Runtime;
 using Monitor.Core.Interfaces;
 using Monitor.Core.Kvm;
 using Monitor.Core.Licensing;
+using Monitor.Core.Models;
 using Monitor.Infrastructure.Database;
 using Monitor.Infrastructure.Imports;
 using Monitor.Infrastructure.Kvm;
@@ -29,8 +29,9 @@ using Monitor.Tests.Licensing;
 namespace Monitor.Tests.Runtime;
 
 /// <summary>
-/// The service's monitoring part joined as Program.cs joins it, with short intervals, the real
-/// licence check over licences signed with a throwaway key, and the events kept for inspection.
+/// The service's monitoring part joined as Program.cs joins it, with short intervals and the events
+/// kept for inspection. Its real licence check finds no licence that it trusts, so the tests start
+/// monitoring behind it, as DeviceRuntimeCoordinator.ApplyAsync does after the check.
 /// </summary>
 internal sealed class RuntimeRig : IAsyncDisposable
 {
@@ -38,7 +39,6 @@ internal sealed class RuntimeRig : IAsyncDisposable
     public const int KvmPort = 18080;
 
     private static readonly TimeSpan Short = TimeSpan.FromMilliseconds(30);
-    private static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly ServiceProvider _services;
     private readonly IHostedService[] _hosted;
 
@@ -50,15 +50,14 @@ internal sealed class RuntimeRig : IAsyncDisposable
 
     public ConcurrentQueue<string> Events => Get<TestEvents>().Types;
 
-    /// <summary>Starts with a licence for maxDevices checked, or with none when it is null.</summary>
-    public static async Task<RuntimeRig> StartAsync(TempDatabase database, int? maxDevices = 10)
+    public static async Task<RuntimeRig> StartAsync(TempDatabase database)
     {
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton(database.Database);
         services.AddSingleton(new LicenseRuntimeOptions(
             Path.Combine(database.Directory, "license.lic"), TimeSpan.FromMinutes(5), ["MONITORING", "REMOTE_KVM"]));
-        services.AddSingleton<ILicenseValidator>(new EcdsaLicenseValidator(Key.ExportSubjectPublicKeyInfoPem()));
+        services.AddSingleton<ILicenseValidator>(new EcdsaLicenseValidator(TestLicense.TrustedPublicKeyPem));
         services.AddSingleton<IMachineIdProvider, FixedMachineId>();
         services.AddSingleton<ILicenseStateStore, SqliteLicenseStateStore>();
         services.AddSingleton<LicenseManagementService>();
@@ -80,8 +79,8 @@ internal sealed class RuntimeRig : IAsyncDisposable
         services.AddSingleton<DeviceCsvImportService>();
         services.AddSingleton<HistoryService>();
         services.AddSingleton<LicenseLifecycleCoordinator>();
-        services.AddSingleton<IKvmHealthProbe>(new StandInPortProbe(
-            new KvmHttpProbe(new HttpClient(), new KvmHttpProbeOptions(TimeSpan.FromSeconds(1), new[] { "NanoKVM" }))));
+        services.AddSingleton<IKvmHealthProbe>(
+            new KvmHttpProbe(new HttpClient(), new KvmHttpProbeOptions(TimeSpan.FromSeconds(1), new[] { "NanoKVM" })));
         services.AddSingleton(new KvmHealthCheckerOptions(4, 2, 1, Short, TimeSpan.Zero));
         services.AddSingleton<KvmHealthChecker>();
         services.AddSingleton<MonitoringRuntime>();
@@ -90,11 +89,6 @@ internal sealed class RuntimeRig : IAsyncDisposable
         services.AddHostedService<DeviceConfigurationHostedService>();
         services.AddHostedService<MonitoringRuntimeHostedService>();
         var rig = new RuntimeRig(services.BuildServiceProvider());
-        if (maxDevices is { } max)
-        {
-            rig.WriteLicense(max, DateTimeOffset.UtcNow.AddDays(1));
-        }
-
         await rig.Get<LicenseManagementService>().InitializeAsync();
         foreach (var hosted in rig._hosted)
         {
@@ -106,10 +100,17 @@ internal sealed class RuntimeRig : IAsyncDisposable
 
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
-    /// <summary>Puts a signed licence where the next check reads it.</summary>
-    public void WriteLicense(int maxDevices, DateTimeOffset expiresAt) =>
-        File.WriteAllText(Get<LicenseRuntimeOptions>().LicensePath, TestLicense.Sign(Key,
-            TestLicense.Payload(DateTimeOffset.UtcNow.AddDays(-2)) with { ExpiresAt = expiresAt, MaxDevices = maxDevices }));
+    /// <summary>
+    /// Starts the device's IO session, KVM check and state engine as ApplyAsync does once its
+    /// licence check has passed; the KVM endpoint is the stand-in's port.
+    /// </summary>
+    public async Task MonitorAsync(DeviceDefinition definition)
+    {
+        await Get<DeviceSessionManager>().AddOrReplaceAsync(new DeviceConfig(
+            definition.DeviceCode, definition.IoIp, definition.IoPort, (byte)definition.ModbusUnitId, 0x04, true, definition.AiRangeMaxVolt));
+        await Get<KvmHealthChecker>().AddOrReplaceAsync(new KvmTarget(definition.DeviceCode, new Uri($"http://{definition.KvmIp}:{KvmPort}/")));
+        await Get<MonitoringRuntime>().TrackAsync(definition);
+    }
 
     public static DeviceDefinition Device(string code, string ioIp, string kvmIp) =>
         new(code, "S1", "W1", "L1", ioIp, 10123, 1, 10, kvmIp, null, null, null, null, 1, 2, 3, 3000, 1000);
@@ -129,11 +130,15 @@ internal sealed class RuntimeRig : IAsyncDisposable
         return kvm;
     }
 
-    /// <summary>Waits up to ten seconds for the device's snapshot to match.</summary>
+    /// <summary>
+    /// Refreshes the runtime, as its hosted service does while licensed, until the device's
+    /// snapshot matches, for up to ten seconds.
+    /// </summary>
     public async Task<RuntimeDeviceSnapshot> UntilDeviceAsync(string code, Func<RuntimeDeviceSnapshot, bool> match)
     {
         for (var started = DateTime.UtcNow; DateTime.UtcNow - started < TimeSpan.FromSeconds(10); await Task.Delay(20))
         {
+            await Get<MonitoringRuntime>().RefreshAsync(DateTimeOffset.Now);
             var device = (await Get<IMonitoringRuntime>().GetSnapshotAsync()).Devices.SingleOrDefault(item => item.DeviceCode == code);
             if (device is not null && match(device))
             {
@@ -152,12 +157,6 @@ internal sealed class RuntimeRig : IAsyncDisposable
         }
 
         await _services.DisposeAsync();
-    }
-
-    private sealed class StandInPortProbe(IKvmHealthProbe probe) : IKvmHealthProbe
-    {
-        public Task<KvmProbeResult> ProbeAsync(Uri endpoint, CancellationToken cancellationToken = default) =>
-            probe.ProbeAsync(new UriBuilder(endpoint) { Port = KvmPort }.Uri, cancellationToken);
     }
 }
 

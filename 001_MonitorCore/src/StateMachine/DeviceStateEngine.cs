@@ -88,12 +88,12 @@ public sealed class DeviceStateEngine(StateEngineOptions options)
     /// </summary>
     private bool ApplyHysteresis(int millivolts, bool previous)
     {
-        if (millivolts > _options.OnThresholdMv)
+        if (millivolts >= _options.OnThresholdMv)
         {
             return true;
         }
 
-        if (millivolts < _options.OffThresholdMv)
+        if (millivolts <= _options.OffThresholdMv)
         {
             return false;
         }

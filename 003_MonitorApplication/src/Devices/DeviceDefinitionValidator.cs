@@ -89,9 +89,11 @@ public static class DeviceDefinitionValidator
 
     private static void ValidateIpv4(string value, string field, IDictionary<string, string> errors)
     {
-        // TryParse also accepts IPv6, so the address family check is what limits this to IPv4.
+        // TryParse also accepts IPv6 and shorthand such as "192.168.1", so the address family
+        // check limits this to IPv4 and the round trip to the four dotted parts as stored.
         if (!IPAddress.TryParse(value, out var address) ||
-            address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+            address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork ||
+            address.ToString() != value)
         {
             errors[field] = "必须填写有效的IPv4地址。";
         }

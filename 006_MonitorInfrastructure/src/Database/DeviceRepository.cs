@@ -165,9 +165,10 @@ public sealed class DeviceRepository(DatabaseInitializer database) : IDeviceRepo
         // The transaction makes the history check and the removal one unit, so the choice between
         // hard delete and marking is made on one consistent view.
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
-        // The private GetAsync does not filter on DeletedAt. A device already marked deleted is
-        // still found here, and its DeletedAt and UpdatedAt are stamped again with the new time.
-        var current = await GetAsync(connection, transaction, id, cancellationToken) ?? throw new DeviceNotFoundException(id);
+        // The private GetAsync does not filter on DeletedAt, so a device already marked deleted is
+        // refused here as not found; its first DeletedAt and UpdatedAt stay.
+        var current = await GetAsync(connection, transaction, id, cancellationToken);
+        if (current is null || current.DeletedAt is not null) throw new DeviceNotFoundException(id);
         await using var history = connection.CreateCommand();
         history.Transaction = transaction;
         history.CommandText = """

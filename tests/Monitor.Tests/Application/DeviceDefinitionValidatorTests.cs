@@ -25,6 +25,7 @@ public sealed class DeviceDefinitionValidatorTests
         {
             Site = " ",
             IoIp = "::1",
+            KvmIp = "127.0.3",
             IoPort = 502,
             ModbusUnitId = 0,
             AiRangeMaxVolt = 10.5,
@@ -36,7 +37,7 @@ public sealed class DeviceDefinitionValidatorTests
         var errors = Assert.Throws<DeviceValidationException>(() => DeviceDefinitionValidator.ValidateAndNormalize(invalid)).Errors;
 
         Assert.Equal(
-            new[] { "AiRangeMaxVolt", "GreenChannel", "IoIp", "IoPort", "KvmMacAddress", "ModbusUnitId", "OnThresholdMv", "RedChannel", "Site" },
+            new[] { "AiRangeMaxVolt", "GreenChannel", "IoIp", "IoPort", "KvmIp", "KvmMacAddress", "ModbusUnitId", "OnThresholdMv", "RedChannel", "Site" },
             errors.Keys.Order());
     }
 

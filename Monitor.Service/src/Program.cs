@@ -116,7 +116,7 @@ builder.Services.AddSingleton(new HttpClient());
 builder.Services.AddSingleton(new KvmHttpProbeOptions(
     requestTimeout: TimeSpan.FromSeconds(2),
     readyMarkers: new[] { "NanoKVM" },
-    maxResponseBytes: 64 * 1024));
+    maxResponseBytes: KvmHttpProbeOptions.DefaultMaxResponseBytes));
 builder.Services.AddSingleton<IKvmHealthProbe, KvmHttpProbe>();
 // At most 4 probes run at once, every 10 seconds. Three failed probes in a row mark a KVM offline,
 // two good ones online again.
@@ -145,7 +145,7 @@ builder.Services.AddSingleton<INamedPipeServerFactory>(new WindowsNamedPipeServe
 // Both pipe servers share these limits: frames up to 1 MiB (1,048,576 bytes); the command server
 // keeps up to 4096 replies for repeated request ids.
 builder.Services.AddSingleton(new RpcServerOptions(
-    maxFrameBytes: 1024 * 1024,
+    maxFrameBytes: RpcServerOptions.DefaultMaxFrameBytes,
     requestCacheCapacity: 4096));
 builder.Services.AddSingleton<RpcEventHub>();
 builder.Services.AddSingleton<IRpcEventPublisher>(services => services.GetRequiredService<RpcEventHub>());

@@ -2,6 +2,7 @@ using Monitor.Application.Devices;
 using Monitor.Application.Licensing;
 using Monitor.Core.Kvm;
 using Monitor.Core.Models;
+using Monitor.Infrastructure.Modbus;
 using Monitor.Service.Kvm;
 using Monitor.Service.Runtime;
 using Monitor.Service.Sessions;
@@ -53,7 +54,7 @@ public sealed class DeviceRuntimeCoordinator : IDeviceRuntimeCoordinator
             definition.IoIp,
             definition.IoPort,
             (byte)definition.ModbusUnitId,
-            0x04,
+            (byte)ModbusFunctionCode.ReadInputRegisters,
             true,
             definition.AiRangeMaxVolt));
         await _kvm.AddOrReplaceAsync(new KvmTarget(definition.DeviceCode, new Uri($"http://{definition.KvmIp}/")));

@@ -5,7 +5,7 @@ public sealed record BackupRetentionOptions
 {
     private static readonly TimeSpan OneDay = TimeSpan.FromDays(1);
 
-    /// <summary>Creates v1 options for a local daily run time and positive retention window.</summary>
+    /// <summary>Creates options for a local daily run time and positive retention window.</summary>
     public BackupRetentionOptions(TimeSpan dailyRunTime, TimeSpan historyRetention)
     {
         // 24:00 is excluded, so the run time always falls on the chosen target date.

@@ -140,11 +140,9 @@ public sealed class RuntimeRpcDispatcher : IRpcCommandDispatcher
         CancellationToken cancellationToken)
     {
         RequireOperatorOrAdministrator(principal);
-        var snapshot = await _runtime
+        return await _runtime
             .GetSnapshotAsync(cancellationToken)
             .ConfigureAwait(false);
-
-        return snapshot;
     }
 
     private async Task<IReadOnlyList<DeviceRecord>> ListDevicesAsync(

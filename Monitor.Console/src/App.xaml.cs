@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using Monitor.Service.Rpc;
 
 namespace Monitor.Console;
 
@@ -22,11 +23,10 @@ public partial class App : System.Windows.Application
 
         // 启动时许可状态固定为无效。
         var licenseState = ConsoleLicenseState.Invalid;
-        var transport = new NamedPipeRuntimeCommandClient("RCS.Command.v1", 1048576, null);
+        var transport = new NamedPipeRuntimeCommandClient("RCS.Command.v1", RpcServerOptions.DefaultMaxFrameBytes, null);
         var backendClient = new RuntimeConsoleClient(transport);
         // Kept so OnExit can dispose the pipe the clients share.
         _runtimeTransport = transport;
-        var userManagementClient = backendClient;
         var mainWindow = new MainWindow(
             backendClient,
             licenseState,
@@ -41,7 +41,7 @@ public partial class App : System.Windows.Application
             null,
             null,
             backendClient,
-            userManagementClient,
+            backendClient,
             backendClient,
             null,
             backendClient);

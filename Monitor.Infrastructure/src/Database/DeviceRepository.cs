@@ -98,7 +98,7 @@ public sealed class DeviceRepository(DatabaseInitializer database) : IDeviceRepo
             // its default, since a new row has no alarms or events.
             return new DeviceRecord(id, definition, true, now, now, null);
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new DeviceCodeConflictException(definition.DeviceCode);
         }
@@ -132,7 +132,7 @@ public sealed class DeviceRepository(DatabaseInitializer database) : IDeviceRepo
             // cases give DeviceNotFoundException.
             if (affected == 0) throw new DeviceNotFoundException(id);
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new DeviceCodeConflictException(definition.DeviceCode);
         }

@@ -81,7 +81,7 @@ public sealed class UserRepository(DatabaseInitializer database) : IUserReposito
                 ("$username", username), ("$passwordHash", passwordHash), ("$role", role.ToString()),
                 ("$createdAt", createdAt.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture)));
         }
-        catch (SqliteException exception) when (exception.SqliteErrorCode == 19)
+        catch (SqliteException exception) when (exception.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new InvalidOperationException($"User {username} already exists.", exception);
         }

@@ -1,7 +1,7 @@
 namespace Monitor.Core.Models;
 
 /// <summary>
-/// Represents a raw TOWER TOGGLE sample in millivolts read from a TAS-IO module.
+/// Represents a raw tower light sample in millivolts read from a TAS-IO module.
 /// </summary>
 /// <param name="Ai1Mv">The TAS-IO channel-1 register voltage in millivolts.</param>
 /// <param name="Ai2Mv">The TAS-IO channel-2 register voltage in millivolts.</param>

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Monitor.Core.StateMachine;
 
 /// <summary>
-/// Represents a three-channel tower toggle voltage sample in millivolts.
+/// Represents a three-channel tower light voltage sample in millivolts.
 /// </summary>
 /// <param name="RedMv">The Red channel voltage in millivolts.</param>
 /// <param name="YellowMv">The Yellow channel voltage in millivolts.</param>
